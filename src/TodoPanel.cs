@@ -137,7 +137,7 @@ namespace CraftTodo {
       // Empty: just the button, which opens the catalogue.
       var empty = ui.NewRect("Empty", panel);
       GameUi.HLayout(empty, 0f, TextAnchor.MiddleCenter, new RectOffset(0, 0, 2, 2));
-      addButton = ui.MakeButton(empty, ButtonKind.Primary, Loc.T(Str.Add), openPicker, wide: false);
+      addButton = ui.MakeButton(empty, ButtonKind.Primary, Loc.T(Str.Add), openPicker, growToText: false);
       emptyView = empty.gameObject;
 
       // Tracked: the product with its count, then the tree of what it needs.
@@ -182,7 +182,7 @@ namespace CraftTodo {
       ribbonDrag = ribbon.gameObject.AddComponent<DragHandle>();
       ribbonDrag.Target = ribbon;
       ribbonDrag.OnDragEnd = () => Dropped(ribbon);
-      ribbonPlus = ui.MakeButton(ribbon, ButtonKind.Plus, null, openPicker, wide: false);
+      ribbonPlus = ui.MakeButton(ribbon, ButtonKind.Plus, null, openPicker, growToText: false);
       PinToEnd(ribbonPlus, right: false, parts.LeftEnd + 2f);
       expandButton = ui.MakeArrowButton(ribbon, 180f, () => todo.SetPanelCollapsed(false), ArrowSize);
       PinToEnd(expandButton, right: true, parts.RightEnd + 2f);
