@@ -127,13 +127,14 @@ public sealed class Session : IDisposable
     // The pointer goes down on the handle's centre and moves by (dx, dy) screen pixels, y up.
     static void Drag(string what, float dx, float dy)
     {
-        var handle = Find<CraftTodo.DragHandle>(what);
+        // As Unity's event system does: the drag goes to whatever takes drags on the object pressed.
+        var handle = Find<MonoBehaviour>(what, c => c is IDragHandler);
         var corners = new Vector3[4];
         ((RectTransform)handle.transform).GetWorldCorners(corners);
         var start = new Vector2((corners[0].x + corners[2].x) / 2f, (corners[0].y + corners[2].y) / 2f);
-        handle.OnBeginDrag(new PointerEventData { position = start });
-        handle.OnDrag(new PointerEventData { position = start + new Vector2(dx, dy) });
-        handle.OnEndDrag(new PointerEventData { position = start + new Vector2(dx, dy) });
+        ((IBeginDragHandler)handle).OnBeginDrag(new PointerEventData { position = start });
+        ((IDragHandler)handle).OnDrag(new PointerEventData { position = start + new Vector2(dx, dy) });
+        ((IEndDragHandler)handle).OnEndDrag(new PointerEventData { position = start + new Vector2(dx, dy) });
     }
 
     static void Click(string what, bool second)
@@ -164,13 +165,15 @@ public sealed class Session : IDisposable
         foreach (var label in c.GetComponentsInChildren<TMP_Text>(false)) yield return label.text;
     }
 
-    // The plug-in's objects: everything active under the game's UI root whose host the plug-in made.
+    // The plug-in's objects: everything active under the game's UI root whose host the plug-in made, the topmost
+    // canvas first, as a click would find them.
     static IEnumerable<GameObject> Shown() =>
         Hosts().SelectMany(h => h.GetComponentsInChildren<Transform>(false)).Select(t => t.gameObject);
 
     static IEnumerable<GameObject> Hosts() =>
         Loop.Roots.SelectMany(r => r.GetComponentsInChildren<Transform>(false))
-            .Where(t => t.name.StartsWith("CraftTodo_", StringComparison.Ordinal)).Select(t => t.gameObject);
+            .Where(t => t.name.StartsWith("CraftTodo_", StringComparison.Ordinal)).Select(t => t.gameObject)
+            .OrderByDescending(h => h.GetComponent<Canvas>()?.sortingOrder ?? 0);
 
     static void Show()
     {
