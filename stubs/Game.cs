@@ -133,8 +133,12 @@ namespace LazyBearTechnology
 
         public static Drop Spawn(Item item, Vector3 position)
         {
-            var go = new GameObject("Drop " + item.id);
+            // A drop takes room on the ground: its box is on the layer the footprint check of a later drop looks for.
+            var go = new GameObject("Drop " + item.id) { layer = 24 };
             go.transform.position = position;
+            var box = go.AddComponent<BoxCollider>();
+            box.size = LazyConsts.BIG_DROP_COLLIDER_SIZE;
+            box.center = new Vector3(0f, box.size.y / 2f, 0f);
             var drop = go.AddComponent<Drop>();
             drop.item = item;
             drop.data = new DropData();
