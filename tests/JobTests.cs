@@ -1,5 +1,8 @@
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using HarmonyLib;
+using Host;
 using LazyBearTechnology;
 using Xunit;
 
@@ -8,6 +11,8 @@ namespace Tests;
 /// <summary>One test a job, through the host as the player would do it.</summary>
 public class JobTests : HostTest
 {
+    static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
+
     [Fact]
     public void Load_InstallsTheHooksAndTakesThemOutAgain()
     {
@@ -24,5 +29,254 @@ public class JobTests : HostTest
         Restart();
         var method = AccessTools.DeclaredMethod(typeof(CraftComponent), nameof(CraftComponent.HandleOutput));
         Assert.Empty(Harmony.GetPatchInfo(method)?.Postfixes ?? Enumerable.Empty<Patch>());
+    }
+
+    [Fact]
+    public void Lifecycle_BuildsOnStartDropsOnMenuAndRebuilds()
+    {
+        Assert.DoesNotContain("UI templates", Run("frames 3"));
+        Assert.Contains("UI templates", Run("start", "frames 2"));
+        Assert.Contains("CraftTodo_Panel", Run("show"));
+        Assert.DoesNotContain("CraftTodo_Panel", Run("menu", "show"));
+        Assert.Contains("UI templates", Run("start", "frames 2", "canvas", "frames 2"));
+        Assert.Contains("CraftTodo_Panel", Run("show"));
+        Assert.Contains("Language changed to en, rebuilding the UI", Run("lang de", "frames 2"));
+
+        // A build that fails is logged once and not tried again until the next start.
+        var crafts = GameBalance.Me.craftDefs;
+        GameBalance.Me.craftDefs = null;
+        var failed = Run("start", "frames 10");
+        Assert.Equal(1, Count(failed, "Building the craft to-do UI failed"));
+        Assert.DoesNotContain("CraftTodo_Panel", Run("show"));
+        GameBalance.Me.craftDefs = crafts;
+        Assert.Contains("UI templates", Run("start", "frames 2"));
+    }
+
+    [Fact]
+    public void Hotkey_TogglesThePanelButNotWhileThePickerIsOpen()
+    {
+        Run("start", "frames 2");
+        Assert.Contains("Panel hidden", Run("key F8"));
+        Assert.DoesNotContain("CraftTodo_Panel", Run("show"));
+        Assert.Contains("Panel shown", Run("key F8"));
+        Assert.DoesNotContain("Panel hidden", Run("click Add", "key F8"));
+
+        Restart();
+        File.WriteAllText(ConfigFile, "[Hotkeys]\nTogglePanel = None\n");
+        Assert.DoesNotContain("Panel hidden", Run("start", "frames 2", "key F8"));
+    }
+
+    [Fact]
+    public void Cutscenes_HideThePanelAndCloseThePicker()
+    {
+        Run("start", "frames 2", "click Add");
+        Assert.Contains("Cutscene started (letterbox), hiding the panel", Run("letterbox on"));
+        Assert.Equal("", Run("show"));
+        Assert.Contains("Cutscene over", Run("letterbox off"));
+        Assert.DoesNotContain("CraftTodo_Picker", Run("show"));
+        Assert.Contains("Cutscene started (cinematics scene)", Run("cutscene on"));
+        Assert.Contains("Cutscene over", Run("cutscene off"));
+    }
+
+    [Fact]
+    public void Catalogue_ListsWhatCanBeMadeAndSaysWhyTheRestIsNot()
+    {
+        // The diagnostics come once a process; an earlier test's session has had them.
+        AccessTools.Field(typeof(CraftTodo.RecipeCatalog), "duplicatesLogged").SetValue(null, false);
+        var log = Run("start", "frames 2");
+        Assert.Contains("10 recipes in 8 sections (1 buildings, 1 town buildings, 1 repairs/constructions), 1 identical duplicates collapsed, 7 excluded", log);
+        foreach (var reason in new[] { "[hidden] x1: secret_table", "[blacklisted] x1: old_table", "[not unlocked yet] x1: golden_table",
+                     "[one-time craft already done] x1: chair", "[utility craft (rem_*)] x1: rem_workbench",
+                     "[building: limit reached (built already)] x1: building:statue", "[construction: its object is gone (done already)] x1: repair_well" })
+            Assert.Contains("excluded " + reason, log);
+        Assert.Contains("identical recipes collapsed 'Iron nails' @ Anvil: iron_nails [anvil], iron_nails_2 [anvil]", log);
+
+        // Sections: crafts by bench name, then buildings, then town buildings; the diagnostics only once.
+        var picker = Run("click Add", "show");
+        Assert.DoesNotContain("diagnostics", picker);
+        var sections = Regex.Matches(picker, "^ {14}Label .*\"(.*)\"$", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+        Assert.Equal(new[] { "Anvil", "Broken bridge", "Gem table", "Sawmill", "Spinning wheel", "Workbench", "Buildings: Builder's desk", "Town buildings" }, sections);
+    }
+
+    [Fact]
+    public void Picker_FiltersSelectsCountsAndTracks()
+    {
+        Run("start", "frames 2");
+        Assert.Contains("Recipe picker opened with 10 recipes", Run("click Add", "frames 2"));
+        // The filter waits for 0.2 s after the last key.
+        Assert.Contains("cell amulet", Run("type rope", "show"));
+        var filtered = Run("wait 0.3", "show");
+        Assert.DoesNotContain("cell iron_nails", filtered);
+        Assert.Contains("cell amulet", filtered);
+
+        var details = Run("click amulet", "show");
+        Assert.Contains("\"Amulet\"", details);
+        Assert.Matches("cell gem_ruby x1 owned 1", details);
+        // A held + repeats; - and the clamp keep the count at 1 or more.
+        Assert.Matches("Label @.* \"[3-9]\"", Run("press +", "wait 0.6", "release +", "show"));
+        Assert.Contains("\"1\"", Run("press -", "wait 2", "release -", "show"));
+        Assert.Contains("Tracking craft 'amulet' (Amulet @ Gem table) x1", Run("click Add"));
+        Assert.DoesNotContain("CraftTodo_Picker", Run("show"));
+
+        // Enter takes the top result and tracks it; a double click tracks too; Escape closes.
+        Assert.Contains("Tracking craft 'plank_saw'", Run("click CloseButton", "click Add", "frames 2", "type sawmill", "key Return", "key Return"));
+        Assert.Contains("Tracking craft 'table'", Run("click CloseButton", "click Add", "click table", "click table", "frames 2"));
+        Assert.DoesNotContain("CraftTodo_Picker", Run("click CloseButton", "click Add", "key Escape", "show"));
+    }
+
+    [Fact]
+    public void PanelTree_ShowsNeedsStockAndRecipes()
+    {
+        Saved("Todo.s1", "table", 4);
+        var tree = Run("start s1", "frames 2", "show");
+        Assert.Contains("\"Made 0 of 4\"", tree);
+        Assert.Contains("[cell plank x16 owned 8]", tree);
+        Assert.Contains("\"Craft 4x at Workbench (1/2)\"", tree);
+        Assert.Contains("\"2 of 8 carried\"", tree);
+        Assert.Contains("Row /plank/log", tree);
+        Assert.Contains("\"Craft 1x at Anvil\"", tree);
+
+        // The choice turns to the sawmill's recipe, four planks a craft.
+        var turned = Run("click Row /plank/Arrow@3", "show");
+        Assert.Contains("\"Craft 2x at Sawmill (2/2)\"", turned);
+        // Rolled up, the need's own needs go; covered, it needs nothing more.
+        Assert.DoesNotContain("Row /plank/log", Run("click Row /plank/Arrow", "show"));
+        Assert.Contains("\"Covered\"", Run("cover plank", "show"));
+
+        Restart();
+        Saved("Todo.s2", "rope", 2);
+        var group = Run("start s2", "frames 2", "show");
+        Assert.Contains("\"Fibre\"", group);
+        Assert.Contains("[cell fiber_hemp x6 owned 5]", group);
+    }
+
+    [Fact]
+    public void TakeFromChests_DropsWhatIsMissingOnFreeGround()
+    {
+        Saved("Todo.s1", "table", 4);
+        var log = Run("start s1", "frames 2", "click Take from chests", "world", "show");
+        Assert.Contains("Dropped 13 of 13 items from storage on the ground for 'Table'", log);
+        Assert.Contains("Chest by the house at (-1.5, 0, -2): log x9, stone", log);
+        Assert.Equal(6, Count(log, "drop plank x1"));
+        Assert.Contains("\"6 on the ground\"", log);
+        // What lies on the ground now is not taken again.
+        Assert.Equal(6, Count(Run("click Take from chests", "world"), "drop plank x1"));
+    }
+
+    [Fact]
+    public void Counting_CraftsConveyorsAndBuildingsCountUntilDone()
+    {
+        Saved("Todo.s1", "table", 2);
+        Saved("Todo.s2", "building:fence", 1);
+        var crafts = Run("start s1", "frames 2", "craft plank", "craft table", "craft table conveyor");
+        Assert.DoesNotContain("To-do 'table' progress: 0", crafts);
+        Assert.Contains("To-do 'table' progress: 1/2", crafts);
+        Assert.Contains("To-do 'table' complete", crafts);
+        Assert.Contains("[notification] Craft to-do done: Table x2", crafts);
+        Assert.Contains("CraftId = \n", File.ReadAllText(ConfigFile));
+
+        var building = Run("start s2", "frames 2", "build statue", "build fence");
+        Assert.DoesNotContain("progress: 0", building);
+        Assert.Contains("[notification] Craft to-do done: Fence x1", building);
+    }
+
+    [Fact]
+    public void Clear_TheCloseButtonEmptiesTheToDo()
+    {
+        Saved("Todo.s1", "table", 4);
+        Assert.Contains("Craft to-do 'table' cleared", Run("start s1", "frames 2", "click CloseButton"));
+        var panel = Run("frames 2", "show");
+        Assert.DoesNotContain("Row /", panel);
+        Assert.Contains("\"Add\"", panel);
+    }
+
+    [Fact]
+    public void Placing_DragsDocksCollapsesAndIsKept()
+    {
+        // The default place: top right, 20% down.
+        Assert.Contains("Panel @(1668,216 240x", Run("start", "frames 2", "show"));
+        Assert.Contains("Panel @(1168,516 240x", Run("drag Header -500 -300", "frames 2", "show"));
+        // Near the right edge it docks there.
+        Assert.Contains("Panel @(1680,516 240x", Run("drag Header 505 0", "frames 2", "show"));
+        var rolled = Run("click Arrow", "frames 2", "show");
+        Assert.DoesNotContain("  Panel", rolled);
+        Assert.Matches(@"Collapsed @\(1837,516", rolled);
+        Assert.Matches(@"Collapsed @\(1837,1060", Run("drag Collapsed 0 -900", "frames 2", "show"));
+
+        Restart();
+        Assert.Matches(@"Collapsed @\(1837,1060", Run("start", "frames 2", "show"));
+        var unrolled = Run("click Arrow", "frames 2", "show");
+        Assert.Matches(@"Panel @\(1680,1028 240x52\)", unrolled);
+    }
+
+    [Fact]
+    public void GamepadOnThePanel_MovesPressesCoversAndLeaves()
+    {
+        Saved("Todo.s1", "table", 4);
+        Run("start s1", "frames 2");
+        Assert.Contains("the panel can't take the focus, a game window is open", Run("window on", "pad LB+RB"));
+        Assert.Contains("Gamepad: focus on the panel", Run("window off", "pad LB+RB", "frames 2"));
+        var first = Run("show");
+        Assert.Contains("PadFocus @(1675,283 226x40)", first);
+        Assert.Contains("Collapse", first);
+
+        Assert.Contains("PadFocus @(1675,322 226x40)", Run("pad DDown", "show"));
+        Assert.Contains("\"Covered\"", Run("pad RB", "show"));
+        // Right on a need with a choice turns its recipe.
+        Assert.Contains("(2/2)", Run("pad DUp", "pad DRight", "show"));
+        Assert.Contains("Dropped", Run("pad X"));
+        Assert.Contains("Recipe picker opened", Run("pad Y"));
+        Assert.Contains("focus left the panel", Run("pad B", "pad B"));
+    }
+
+    [Fact]
+    public void GamepadInThePicker_MovesJumpsCountsAndAdds()
+    {
+        Run("start", "frames 2", "pad A", "click Add", "frames 3");
+        var opened = Run("show");
+        Assert.Contains("\"Iron nails\"", opened);
+        Assert.Contains("PadFocus @(765,177 38x38)", opened);
+        Assert.Contains("Section", opened);
+        // Right at a row's end wraps to the next section's first result; RB jumps a section, LB back.
+        Assert.Contains("\"Repair the bridge\"", Run("pad DRight", "show"));
+        Assert.Contains("\"Cut a gem\"", Run("pad RB", "show"));
+        Assert.Contains("\"Repair the bridge\"", Run("pad LB", "show"));
+        Assert.Matches("Label @.* \"[4-9]\"", Run("padhold RT", "wait 0.6", "padrelease RT", "show"));
+        Assert.Matches(@"Tracking craft 'repair_bridge' \(Repair the bridge @ Broken bridge\) x[4-9]", Run("pad A"));
+        Assert.DoesNotContain("CraftTodo_Picker", Run("click Add", "frames 2", "pad B", "show"));
+    }
+
+    [Fact]
+    public void InputKept_NothingReachesTheGameWhileTheModHoldsIt()
+    {
+        Run("start", "frames 2");
+        Assert.Contains("[game] player walks", Run("key W"));
+        Assert.DoesNotContain("[game] player walks", Run("click Add", "frames 3", "key W", "type wasd"));
+        Assert.DoesNotContain("[game] player walks", Run("key Escape", "pad LB+RB", "pad DDown", "pad DUp"));
+        Assert.Contains("[game] player walks", Run("pad B", "frames 2", "key W"));
+    }
+
+    [Fact]
+    public void SaveSlots_KeepTheirOwnToDo()
+    {
+        Run("start s1", "frames 2", "click Add", "click table", "click Add");
+        Run("start s2", "frames 2", "click Add", "click amulet", "click Add");
+        Assert.Contains("\"Table\"", Run("start s1", "frames 2", "show"));
+        Assert.Contains("\"Amulet\"", Run("start s2", "frames 2", "show"));
+        Assert.DoesNotContain("Row /", Run("start", "frames 2", "show"));
+        // A new, never saved game in a used slot starts empty.
+        Assert.DoesNotContain("Row /", Run("start s1 new", "frames 2", "show"));
+        Restart();
+        Assert.Contains("\"Amulet\"", Run("start s2", "frames 2", "show"));
+    }
+
+    [Fact]
+    public void Texts_ComeFromTheTableAndRespectTheSilence()
+    {
+        Saved("Todo", "plank", 1);
+        Assert.DoesNotContain("No 'en' text", Host.Output);
+        Assert.Contains("\"Craft to-do\"", Run("lang de", "start", "frames 2", "show"));
+        Assert.DoesNotContain("[notification]", Run("silent on", "craft plank"));
+        Assert.Contains("To-do 'plank' complete", Host.Output);
     }
 }

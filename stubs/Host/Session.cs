@@ -145,18 +145,25 @@ public sealed class Session : IDisposable
         else Console.WriteLine("[host] " + target.name + " can't be pressed now");
     }
 
-    // The shown component whose label, name or item is the text; failing that, the first that holds it.
+    // The shown component whose label, name, path or item is the text; failing that, those that hold it. "TEXT@N"
+    // takes the Nth of them, in the order they are shown.
     static T Find<T>(string what, Func<MonoBehaviour, bool> wanted = null) where T : MonoBehaviour
     {
+        var nth = 1;
+        var at = what.LastIndexOf('@');
+        if (at > 0 && int.TryParse(what.Substring(at + 1), out var n)) (nth, what) = (n, what.Substring(0, at));
         var all = Shown().SelectMany(go => go.GetComponents<T>()).Where(c => c.enabled && (wanted == null || wanted(c))).ToList();
-        return all.FirstOrDefault(c => Names(c).Any(n => string.Equals(n, what, StringComparison.OrdinalIgnoreCase)))
-               ?? all.FirstOrDefault(c => Names(c).Any(n => n.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0))
-               ?? throw new ArgumentException("nothing shown matches '" + what + "'");
+        var exact = all.Where(c => Names(c).Any(name => string.Equals(name, what, StringComparison.OrdinalIgnoreCase))).ToList();
+        var found = exact.Count > 0 ? exact : all.Where(c => Names(c).Any(name => name.IndexOf(what, StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
+        return found.Skip(nth - 1).FirstOrDefault() ?? throw new ArgumentException("nothing shown matches '" + what + "'");
     }
 
     static IEnumerable<string> Names(MonoBehaviour c)
     {
         yield return c.gameObject.name;
+        var path = c.gameObject.name;
+        for (var t = c.transform.parent; t != null && !t.name.StartsWith("CraftTodo_", StringComparison.Ordinal); t = t.parent) path = t.name + "/" + path;
+        yield return path;
         if (c is UIItemCell cell && cell.ShownItem != null)
         {
             yield return cell.ShownItem;
