@@ -93,7 +93,12 @@ namespace LazyBearTechnology
         internal Vector2 Direction => direction;
 
         public static void PressPad(GamepadButton b) => queued.Add(b);
-        public static void HoldPad(GamepadButton b) => heldPads.Add(b);
+        // A button held down was pressed on the frame it went down.
+        public static void HoldPad(GamepadButton b)
+        {
+            if (heldPads.Add(b)) queued.Add(b);
+        }
+
         public static void ReleasePad(GamepadButton b) => heldPads.Remove(b);
 
         // Held keys stay away from the game until all their buttons are let go.
