@@ -161,6 +161,11 @@ public class JobTests : HostTest
         Assert.Contains("\"6 on the ground\"", log);
         // What lies on the ground now is not taken again.
         Assert.Equal(6, Count(Run("click Take from chests", "world"), "drop plank x1"));
+
+        // With the ground around the player full, a note says so.
+        var full = Run("store plank 300", "click Take from chests", "click Take from chests");
+        Assert.Contains("(no free ground left around the player)", full);
+        Assert.Contains("[notification] No free ground left around you", full);
     }
 
     [Fact]
