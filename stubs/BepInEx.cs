@@ -144,6 +144,8 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
         readonly KeyCode[] modifiers;
+        // A default shortcut has no modifier array.
+        KeyCode[] Modifiers => modifiers ?? new KeyCode[0];
 
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
@@ -153,11 +155,11 @@ namespace BepInEx.Configuration
 
         /// <summary>The main key went down this frame with every modifier held.</summary>
         public bool IsDown() =>
-            MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && (modifiers ?? new KeyCode[0]).All(Input.GetKey);
+            MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         internal string Serialize() => MainKey == KeyCode.None
             ? "None"
-            : string.Join(" + ", new[] { MainKey }.Concat(modifiers ?? new KeyCode[0]));
+            : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 
         internal static KeyboardShortcut Deserialize(string text)
         {

@@ -27,7 +27,6 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => baked.Count;
         public Object GetPersistentTarget(int index) => baked[index].target;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => baked[index].state = state;
-        public void RemoveAllListeners() => calls.Clear();
 
         protected void AddBaked(Object target, Delegate call)
             => baked.Add(new Baked { target = target, call = call, state = UnityEventCallState.RuntimeOnly });
@@ -54,7 +53,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         // Stand-in: a listener baked into a prefab in the editor, aimed at target.
         public void AddPersistentListener(Object target, UnityAction call) => AddBaked(target, call);
         public void Invoke() { foreach (UnityAction a in Due()) a(); }
@@ -63,7 +61,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
         // Stand-in: a listener baked into a prefab in the editor, aimed at target.
         public void AddPersistentListener(Object target, UnityAction<T0> call) => AddBaked(target, call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Due()) a(arg0); }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's core engine (UnityEngine): objects, the hierarchy and its messages (Awake, OnEnable, OnDisable,
-// OnDestroy, Start, Update, found by reflection), transforms and rect transforms, Instantiate, canvases, sprites and
+// OnDestroy, Update, found by reflection), transforms and rect transforms, Instantiate, canvases, sprites and
 // materials as holders, and Loop, the host's player loop. Math, time, input and physics are in UnityEngine.Math.cs.
 // Plain work only; nothing is drawn.
 using System;
@@ -40,8 +40,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
             => Cloner.Copy(original, parent, instantiateInWorldSpace);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
 
         // Carried out at the end of the frame by Loop.
         public static void Destroy(Object obj) { if (Alive(obj)) Loop.Pending.Add(obj); }
@@ -83,7 +81,6 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.tf;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -102,7 +99,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        internal bool en = true, awoken, live, started, dying;
+        internal bool en = true, awoken, live, dying;
 
         public bool enabled { get => en; set { if (en == value) return; en = value; if (!destroyed) Sync(); } }
         public bool isActiveAndEnabled => live;
@@ -136,7 +133,6 @@ namespace UnityEngine
         internal bool self = true;
 
         public int layer { get; set; }
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components) : this(name, components.Any(t => t == typeof(RectTransform)))
         {
@@ -168,34 +164,16 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (typeof(Transform).IsAssignableFrom(type))
-            {
-                if (type == typeof(RectTransform) && !(tf is RectTransform)) ToRect();
-                return tf;
-            }
+            // The transform comes with the GameObject (a RectTransform when the constructor was asked for one).
+            if (typeof(Transform).IsAssignableFrom(type)) return tf;
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             (c as Behaviour)?.Sync();
             return c;
         }
 
-        // Adding a RectTransform to a plain GameObject replaces its Transform, keeping its place in the hierarchy.
-        void ToRect()
-        {
-            Transform old = tf;
-            var r = new RectTransform { parentT = old.parentT, lscale = old.lscale, localRotation = old.localRotation };
-            r.kids.AddRange(old.kids);
-            foreach (Transform k in r.kids) k.parentT = r;
-            if (r.parentT != null) r.parentT.kids[r.parentT.kids.IndexOf(old)] = r;
-            r.go = this;
-            comps[comps.IndexOf(old)] = tf = r;
-            old.destroyed = true;
-            r.localPosition = old.lpos;
-        }
-
         IEnumerable<T> Own<T>() => comps.Where(c => !c.destroyed).OfType<T>();
         public T GetComponent<T>() => Own<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => comps.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => Own<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -247,11 +225,8 @@ namespace UnityEngine
         internal readonly List<Transform> kids = new List<Transform>();
         internal Vector3 lpos, lscale = Vector3.one;
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
-        public int childCount => kids.Count;
-        public Transform GetChild(int index) => kids[index];
+        public Transform parent => parentT;
         public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -284,9 +259,7 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => parentT?.kids.IndexOf(this) ?? 0;
-
-        public void SetSiblingIndex(int index)
+        void SetSiblingIndex(int index)
         {
             if (parentT == null) return;
             parentT.kids.Remove(this);
@@ -576,7 +549,7 @@ namespace UnityEngine
             return o;
         }
 
-        // One frame: time and keys, Start then Update of each enabled behaviour (by execution order, then creation), the
+        // One frame: time and keys, Update of each enabled behaviour (by execution order, then creation), the
         // layout pass over every root rect, the frame's Destroy()s, and the keys let go.
         public static void Frame()
         {
@@ -586,16 +559,7 @@ namespace UnityEngine
             List<MonoBehaviour> due = Object.Live.OfType<MonoBehaviour>().Where(b => b.live)
                 .OrderBy(b => OrderOf(b.GetType())).ThenBy(b => b.id).ToList();
             foreach (MonoBehaviour b in due)
-            {
-                if (!b.live) continue;
-                if (!b.started)
-                {
-                    b.started = true;
-                    Msg.Send(b, "Start");
-                    if (!b.live) continue;
-                }
-                Msg.Send(b, "Update");
-            }
+                if (b.live) Msg.Send(b, "Update");
             foreach (GameObject g in Roots)
                 if (g.tf is RectTransform rt && g.activeInHierarchy) LayoutRebuilder.ForceRebuildLayoutImmediate(rt);
             while (Pending.Count > 0)

@@ -109,7 +109,7 @@ public sealed class Session : IDisposable
     static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
 
     static GamepadButton Button(string name) =>
-        (GamepadButton)typeof(GamepadButton).GetField(name.Trim()).GetValue(null) ?? throw new ArgumentException("no button " + name);
+        typeof(GamepadButton).GetField(name.Trim())?.GetValue(null) as GamepadButton ?? throw new ArgumentException("no button " + name);
 
     // Typing goes one character a frame, into the focused field and, as keys, to the game too.
     static void Type(string text)
