@@ -24,8 +24,9 @@ internal static class Storage
     public static bool CanDrop(ItemDef item) => item != null && item.isDroppable;
 
     /// <summary>
-    /// Drops up to count of the item out of the chests, one to a spot; never out of what the player
-    /// carries. Stops when the spots or the chests run out, and returns how many it dropped.
+    /// Drops up to count of the item out of the chests, one drop a chest carrying what that chest
+    /// gives; never out of what the player carries. Stops when the spots or the chests run out, and
+    /// returns how many items it dropped.
     /// </summary>
     public static int DropOut(ItemDef item, int count, DropSpots spots)
     {
@@ -34,17 +35,17 @@ internal static class Storage
         var dropped = 0;
         foreach (var chest in chests)
         {
-            while (dropped < count && chest.GetTotalCountInInventory(item.id, null, false) > 0)
-            {
-                // A spot is found first, so nothing leaves the chest that has nowhere to go.
-                if (!spots.TryTake(out var spot)) return dropped;
-                if (chest.RemoveItem(item.id, 1) == 0) break;
-                var drop = Drop.Spawn(new Item(item.id, 1), spot);
-                // Marked as the player's own drop, so the game leaves it where it was put.
-                if (DroppedByPlayer != null) DroppedByPlayer.SetValue(drop.data, true);
-                else Compat.MissingField(typeof(DropData), DroppedByPlayerField);
-                dropped++;
-            }
+            var wanted = Mathf.Min(count - dropped, chest.GetTotalCountInInventory(item.id, null, false));
+            if (wanted <= 0) continue;
+            // A spot is found first, so nothing leaves the chest that has nowhere to go.
+            if (!spots.TryTake(out var spot)) return dropped;
+            var taken = chest.RemoveItem(item.id, wanted);
+            if (taken == 0) continue;
+            var drop = Drop.Spawn(new Item(item.id, taken), spot);
+            // Marked as the player's own drop, so the game leaves it where it was put.
+            if (DroppedByPlayer != null) DroppedByPlayer.SetValue(drop.data, true);
+            else Compat.MissingField(typeof(DropData), DroppedByPlayerField);
+            dropped += taken;
         }
         return dropped;
     }

@@ -157,14 +157,16 @@ public class JobTests : HostTest
         var log = Run("start s1", "frames 2", "click Take from chests", "world", "show");
         Assert.Contains("Dropped 13 of 13 items from storage on the ground for 'Table'", log);
         Assert.Contains("Chest by the house at (-1.5, 0, -2): log x9, stone", log);
-        Assert.Equal(6, Count(log, "drop plank x1"));
+        // One drop per chest and item, carrying all that chest gives.
+        Assert.Contains("drop plank x6 at", log);
+        Assert.Contains("drop iron_nails x6 at", log);
         Assert.Contains("\"6 on the ground\"", log);
-        // What lies on the ground now is not taken again.
-        Assert.Equal(6, Count(Run("click Take from chests", "world"), "drop plank x1"));
-
-        // With the ground around the player full, a note says so.
-        var full = Run("store plank 300", "click Take from chests", "click Take from chests");
-        Assert.Contains("(no free ground left around the player)", full);
+        // With the ground around the player full, a note says so; what lies on the ground is not taken again.
+        for (var x = -2.7f; x < 2.8f; x += 0.3f)
+            for (var z = -2.7f; z < 2.8f; z += 0.3f)
+                Drop.Spawn(new Item("stone", 1), new UnityEngine.Vector3(x, 0f, z));
+        var full = Run("click Take from chests");
+        Assert.Contains("Dropped 0 of 4 items from storage on the ground for 'Table' (no free ground left around the player)", full);
         Assert.Contains("[notification] No free ground left around you", full);
     }
 

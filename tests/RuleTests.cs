@@ -217,6 +217,18 @@ public class RuleTests : HostTest
     }
 
     [Fact]
+    public void Take_DropsAtMost100ItemsAClickAndTheRestOnTheNext()
+    {
+        Saved("Todo.s1", "table", 29);
+        var first = Run("start s1", "frames 2", "store plank 200", "click Take from chests", "world");
+        Assert.Contains("Dropped 100 of 124 items from storage on the ground for 'Table' (limit per click reached)", first);
+        Assert.Contains("drop plank x100 at", first);
+        var second = Run("click Take from chests", "world");
+        Assert.Contains("drop plank x14 at", second);
+        Assert.Contains("drop iron_nails x6 at", second);
+    }
+
+    [Fact]
     public void PadInput_MapsOnlyUnambiguousKeysFiresTheChordOnceAndDropsIdlePresses()
     {
         var resolved = AccessTools.Field(typeof(PadInput), "resolved");
