@@ -1,7 +1,7 @@
 // Stand-in for the game's UI (LazyBearTechnology in the game's assembly): the UI root, the widget pool and its
 // pooled widgets (item cells, craft tabs, recipe preview cells, separators), buttons, windows, notifications,
 // tooltips and the +/- hold repeat. Plain objects: the cells remember what they were told to draw (Shown*), which
-// the host prints; no rendering. The game's craft windows are never made, so LazyUI.GetWindow finds none.
+// the host prints; no rendering. LazyUI.GetWindow finds the game's craft windows the host's world builds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +50,7 @@ namespace LazyBearTechnology
             foreach (MonoBehaviour prefab in new MonoBehaviour[]
                      {
                          UIItemCell.Make(shelf), UICraftPreviewItemCell.Make(shelf), UICraftsTabWidget.Make(shelf),
-                         UICraftsTabSeparatorWidget.Make(shelf),
+                         UICraftsTabSeparatorWidget.Make(shelf), UICraftItemCell.Make(shelf),
                      })
                 poolsCache[prefab.GetType()] = new UIPrefabPool { Prefab = prefab };
         }
@@ -265,9 +265,32 @@ namespace LazyBearTechnology
     public class UICraftItemCell : MonoBehaviour
     {
         public LazyButton NextItemButton, PrevItemButton;
+
+        internal static UICraftItemCell Make(Transform parent)
+        {
+            var cell = Ui.Rect("UICraftItemCell", parent, 160f, 48f).gameObject.AddComponent<UICraftItemCell>();
+            cell.NextItemButton = Arrow("NextItemButton", cell.transform, 1f);
+            cell.PrevItemButton = Arrow("PrevItemButton", cell.transform, -1f);
+            return cell;
+        }
+
+        // A pager button: a plate that takes the press, a small arrow on it (mirrored for the previous item), and sounds.
+        static LazyButton Arrow(string name, Transform parent, float flip)
+        {
+            var plate = Ui.Image(name, parent, 20f, 20f);
+            plate.sprite = Sprites.Get("ui_arrow_plate");
+            var arrow = Ui.Image("Arrow", plate.transform, 12f, 8f);
+            arrow.sprite = Sprites.Get("ui_arrow");
+            arrow.transform.localScale = new Vector3(flip, 1f, 1f);
+            var button = plate.gameObject.AddComponent<LazyButton>();
+            button.targetGraphic = plate;
+            button.onClickSound = "ui_click";
+            button.onEnterSound = "ui_hover";
+            return button;
+        }
     }
 
-    // The game's craft windows: never made here, so the plug-in draws its own chrome. Their private fields are
+    // The game's craft windows, which the host's world builds closed under the UI root. Their private fields are
     // the game's prefab wiring, which the plug-in reads by name.
 #pragma warning disable CS0169
     public class UICraftSelectionWindow : MonoBehaviour

@@ -207,13 +207,13 @@ public class JobTests : HostTest
         Assert.Contains("Panel @(1680,516 240x", Run("drag Header 505 0", "frames 2", "show"));
         var rolled = Run("click Arrow", "frames 2", "show");
         Assert.DoesNotContain("  Panel", rolled);
-        Assert.Matches(@"Collapsed @\(1837,516", rolled);
-        Assert.Matches(@"Collapsed @\(1837,1060", Run("drag Collapsed 0 -900", "frames 2", "show"));
+        Assert.Matches(@"Collapsed @\(1753,516", rolled);
+        Assert.Matches(@"Collapsed @\(1753,1036", Run("drag Collapsed 0 -900", "frames 2", "show"));
 
         Restart();
-        Assert.Matches(@"Collapsed @\(1837,1060", Run("start", "frames 2", "show"));
+        Assert.Matches(@"Collapsed @\(1753,1036", Run("start", "frames 2", "show"));
         var unrolled = Run("click Arrow", "frames 2", "show");
-        Assert.Matches(@"Panel @\(1680,1028 240x52\)", unrolled);
+        Assert.Matches(@"Panel @\(1680,974 240x106\)", unrolled);
     }
 
     [Fact]
@@ -224,10 +224,10 @@ public class JobTests : HostTest
         Assert.Contains("the panel can't take the focus, a game window is open", Run("window on", "pad LB+RB"));
         Assert.Contains("Gamepad: focus on the panel", Run("window off", "pad LB+RB", "frames 2"));
         var first = Run("show");
-        Assert.Contains("PadFocus @(1675,283 226x40)", first);
+        Assert.Contains("PadFocus @(1687,315 202x48)", first);
         Assert.Contains("Collapse", first);
 
-        Assert.Contains("PadFocus @(1675,322 226x40)", Run("pad DDown", "show"));
+        Assert.Contains("PadFocus @(1687,362 202x48)", Run("pad DDown", "show"));
         Assert.Contains("\"Covered\"", Run("pad RB", "show"));
         // Right on a need with a choice turns its recipe.
         Assert.Contains("(2/2)", Run("pad DUp", "pad DRight", "show"));
@@ -242,7 +242,7 @@ public class JobTests : HostTest
         Run("start", "frames 2", "pad A", "click Add", "frames 3");
         var opened = Run("show");
         Assert.Contains("\"Iron nails\"", opened);
-        Assert.Contains("PadFocus @(765,177 38x38)", opened);
+        Assert.Contains("PadFocus @(760,209 38x38)", opened);
         Assert.Contains("Section", opened);
         // Right at a row's end wraps to the next section's first result; RB jumps a section, LB back.
         Assert.Contains("\"Repair the bridge\"", Run("pad DRight", "show"));

@@ -1,12 +1,15 @@
 // Stand-in for the game's world the host plays in: a small balance (items named in English and German, crafts,
 // buildings, a town building), a save with its knowledge and placed objects, the player with an inventory, two
-// chests, ground around the player with water to the east and a rock to the west, the UI root and widget pool,
-// and gamepad bindings. It holds one case for each rule the plug-in's jobs rest on, and the host's verbs.
+// chests, ground around the player with water to the east and a rock to the west, the UI root with the game's craft
+// windows, the widget pool, and gamepad bindings. It holds one case for each rule the plug-in's jobs rest on, and the host's verbs.
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using LazyBearTechnology;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Object = UnityEngine.Object;
 
 namespace Host;
@@ -187,7 +190,109 @@ town_site|Building site|Baustelle";
         Child("Cinematic bars", rt).AddComponent<UICinematic>();
         window = Child("Inventory window", rt);
         window.AddComponent<InventoryWindow>();
+        CraftWindows(rt);
     }
+
+    // The game's two craft windows, closed, with the parts the plug-in copies its own look from.
+    static void CraftWindows(Transform root)
+    {
+        // The craft selection window: a sliced frame whose window layout leaves room for the header, which holds
+        // the title, the close button and two decors; the craft buttons below it.
+        var sel = Child("UICraftSelectionWindow", root).AddComponent<UICraftSelectionWindow>();
+        ((RectTransform)sel.transform).sizeDelta = new Vector2(560f, 620f);
+        var frame = Paint(Rect("Frame", sel.transform, 0f, 0f, 1f, 1f, 0f, 0f), "ui_window_frame", new Vector4(24f, 24f, 24f, 24f));
+        frame.gameObject.AddComponent<VerticalLayoutGroup>().padding = new RectOffset(20, 20, 30, 20);
+        var header = Paint(Rect("Header", frame.transform, 0f, 1f, 1f, 1f, 0f, 44f), "ui_window_header", new Vector4(40f, 0f, 40f, 0f));
+        header.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+        var layout = frame.gameObject.AddComponent<GenericWindowLayout>();
+        Set(layout, "layoutGroupTopPaddingWithHeader", 52);
+        Set(layout, "header", header.gameObject);
+        Set(sel, "headerLabel", Label("Title", header.transform, "Crafting", "ui_title_font", 18f));
+        Paint(Rect("DecorLeft", header.transform, 0f, 0.5f, 0f, 0.5f, 36f, 44f), "ui_header_decor");
+        Paint(Rect("DecorRight", header.transform, 1f, 0.5f, 1f, 0.5f, 36f, 44f), "ui_header_decor");
+        var close = Button(Rect("CloseButton", header.transform, 1f, 0.5f, 1f, 0.5f, 24f, 24f), "ui_close");
+        ((RectTransform)close.transform).anchoredPosition = new Vector2(-40f, 0f);
+        close.onClick.AddPersistentListener(sel, () =>
+        {
+            Console.WriteLine("[game] the craft selection window closes");
+            sel.gameObject.SetActive(false);
+        });
+        Set(sel, "closeButton", close);
+        Rect("ButtonTips", frame.transform, 0f, 0f, 1f, 0f, 0f, 20f).gameObject.AddComponent<LazyButtonTipsStr>();
+        var start = Button(Rect("StartCraftButton", sel.transform, 0.5f, 0f, 0.5f, 0f, 120f, 30f), "ui_button", "Craft");
+        Set(sel, "startCraftButton", start);
+        Set(sel, "startCraftButtonText", start.GetComponentInChildren<TextMeshProUGUI>());
+        Set(sel, "plusCraftButton", Button(Rect("PlusButton", sel.transform, 1f, 0f, 1f, 0f, 24f, 24f), "ui_button_small", "+"));
+        Set(sel, "minusCraftButton", Button(Rect("MinusButton", sel.transform, 0f, 0f, 0f, 0f, 24f, 24f), "ui_button_small", "-"));
+
+        // The craft window: its close button, the info widget's two text styles, and the recipe list with its
+        // scrollbar and bottom fade.
+        var craft = Child("UICraftWindow", root).AddComponent<UICraftWindow>();
+        ((RectTransform)craft.transform).sizeDelta = new Vector2(720f, 620f);
+        Set(craft, "closeButton", Button(Rect("CloseButton", craft.transform, 1f, 1f, 1f, 1f, 24f, 24f), "ui_close"));
+        var info = Rect("InfoWidget", craft.transform, 1f, 0f, 1f, 1f, 380f, 0f).gameObject.AddComponent<UIInfoWidget>();
+        Set(info, "description", Label("Description", info.transform, "", "ui_body_font", 14f));
+        Set(info, "descriptionTick", Label("DescriptionTick", info.transform, "", "ui_small_font", 12f));
+        Set(craft, "uiInfoWidget", info);
+        var list = Rect("CraftScrollRect", craft.transform, 0f, 0f, 0f, 1f, 290f, 0f).gameObject.AddComponent<ScrollRect>();
+        list.viewport = Rect("Viewport", list.transform, 0f, 0f, 0f, 1f, 272f, 0f);
+        list.content = Rect("CraftListContent", list.viewport, 0f, 1f, 1f, 1f, 0f, 0f);
+        var column = list.content.gameObject.AddComponent<VerticalLayoutGroup>();
+        column.spacing = 2f;
+        column.padding = new RectOffset(0, 0, 4, 4);
+        list.content.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+        Set(craft, "craftListContent", list.content.gameObject);
+        var bar = Paint(Rect("Scrollbar", list.transform, 1f, 0f, 1f, 1f, 8f, 0f), "ui_scrollbar_track").gameObject.AddComponent<Scrollbar>();
+        bar.handleRect = Rect("Handle", bar.transform, 0f, 0f, 1f, 1f, 0f, 0f);
+        bar.targetGraphic = Paint(bar.handleRect, "ui_scrollbar_handle");
+        list.verticalScrollbar = bar;
+        Set(craft, "craftScrollRect", list);
+        Paint(Rect("FadeDown", list.transform, 0f, 0f, 1f, 0f, 0f, 16f), "ui_list_fade");
+    }
+
+    // An active rect between two anchors, its pivot midway, grown by size.
+    static RectTransform Rect(string name, Transform parent, float minX, float minY, float maxX, float maxY, float width, float height)
+    {
+        var rt = (RectTransform)new GameObject(name, typeof(RectTransform)) { layer = 5 }.transform;
+        rt.SetParent(parent, false);
+        rt.anchorMin = new Vector2(minX, minY);
+        rt.anchorMax = new Vector2(maxX, maxY);
+        rt.pivot = new Vector2((minX + maxX) / 2f, (minY + maxY) / 2f);
+        rt.sizeDelta = new Vector2(width, height);
+        return rt;
+    }
+
+    // An image of the sprite; a sprite with a border is drawn sliced.
+    static Image Paint(RectTransform rt, string sprite, Vector4 border = default)
+    {
+        var image = rt.gameObject.AddComponent<Image>();
+        image.sprite = new Sprite(sprite, border);
+        image.type = border == Vector4.zero ? Image.Type.Simple : Image.Type.Sliced;
+        return image;
+    }
+
+    static LazyButton Button(RectTransform rt, string sprite, string text = null)
+    {
+        var button = rt.gameObject.AddComponent<LazyButton>();
+        button.targetGraphic = Paint(rt, sprite);
+        if (text != null) Label("Text", rt, text, "ui_body_font", 14f);
+        return button;
+    }
+
+    // A label in the game's font, filling its parent; the game localises it.
+    static TextMeshProUGUI Label(string name, Transform parent, string text, string font, float size)
+    {
+        var label = Rect(name, parent, 0f, 0f, 1f, 1f, 0f, 0f).gameObject.AddComponent<TextMeshProUGUI>();
+        label.text = text;
+        label.font = new TMP_FontAsset(font);
+        label.fontSize = size;
+        label.gameObject.AddComponent<LocalizedLabel>();
+        return label;
+    }
+
+    // The windows' wiring is private, as the game's prefabs set it.
+    static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
     static GameObject Child(string name, Transform parent)
     {
