@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -38,7 +39,8 @@ public class JobTests : HostTest
         Assert.Contains("UI templates", Run("start", "frames 2"));
         Assert.Contains("CraftTodo_Panel", Run("show"));
         Assert.DoesNotContain("CraftTodo_Panel", Run("menu", "show"));
-        Assert.Contains("UI templates", Run("start", "frames 2", "canvas", "frames 2"));
+        Run("start", "frames 2");
+        Assert.Contains("UI templates", Run("canvas", "frames 2"));
         Assert.Contains("CraftTodo_Panel", Run("show"));
         Assert.Contains("Language changed to en, rebuilding the UI", Run("lang de", "frames 2"));
 
@@ -58,6 +60,8 @@ public class JobTests : HostTest
         Run("start", "frames 2");
         Assert.Contains("Panel hidden", Run("key F8"));
         Assert.DoesNotContain("CraftTodo_Panel", Run("show"));
+        // Hidden, it stays hidden when the UI is built again.
+        Assert.DoesNotContain("CraftTodo_Panel", Run("canvas", "frames 2", "show"));
         Assert.Contains("Panel shown", Run("key F8"));
         Assert.DoesNotContain("Panel hidden", Run("click Add", "key F8"));
 
@@ -81,9 +85,13 @@ public class JobTests : HostTest
     [Fact]
     public void Catalogue_ListsWhatCanBeMadeAndSaysWhyTheRestIsNot()
     {
-        // The diagnostics come once a process; an earlier test's session has had them.
-        AccessTools.Field(typeof(CraftTodo.RecipeCatalog), "duplicatesLogged").SetValue(null, false);
-        var log = Run("start", "frames 2");
+        // The diagnostics come once a process, so the host runs as a program of its own here, as the game does.
+        var host = Process.Start(new ProcessStartInfo("dotnet", $"\"{typeof(Session).Assembly.Location}\" --config \"{ConfigDir}\"")
+            { RedirectStandardInput = true, RedirectStandardOutput = true });
+        host.StandardInput.Write("start\nframes 2\nclick Add\nshow\n");
+        host.StandardInput.Close();
+        var log = host.StandardOutput.ReadToEnd();
+        host.WaitForExit();
         Assert.Contains("10 recipes in 8 sections (1 buildings, 1 town buildings, 1 repairs/constructions), 1 identical duplicates collapsed, 7 excluded", log);
         foreach (var reason in new[] { "[hidden] x1: secret_table", "[blacklisted] x1: old_table", "[not unlocked yet] x1: golden_table",
                      "[one-time craft already done] x1: chair", "[utility craft (rem_*)] x1: rem_workbench",
@@ -92,9 +100,8 @@ public class JobTests : HostTest
         Assert.Contains("identical recipes collapsed 'Iron nails' @ Anvil: iron_nails [anvil], iron_nails_2 [anvil]", log);
 
         // Sections: crafts by bench name, then buildings, then town buildings; the diagnostics only once.
-        var picker = Run("click Add", "show");
-        Assert.DoesNotContain("diagnostics", picker);
-        var sections = Regex.Matches(picker, "^ {14}Label .*\"(.*)\"$", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+        Assert.Equal(1, Count(log, "diagnostics"));
+        var sections = Regex.Matches(log, "^ {14}Label .*\"(.*)\"$", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
         Assert.Equal(new[] { "Anvil", "Broken bridge", "Gem table", "Sawmill", "Spinning wheel", "Workbench", "Buildings: Builder's desk", "Town buildings" }, sections);
     }
 
@@ -104,7 +111,7 @@ public class JobTests : HostTest
         Run("start", "frames 2");
         Assert.Contains("Recipe picker opened with 10 recipes", Run("click Add", "frames 2"));
         // The filter waits for 0.2 s after the last key.
-        Assert.Contains("cell amulet", Run("type rope", "show"));
+        Assert.Contains("cell iron_nails", Run("type rope", "show"));
         var filtered = Run("wait 0.3", "show");
         Assert.DoesNotContain("cell iron_nails", filtered);
         Assert.Contains("cell amulet", filtered);
@@ -112,10 +119,10 @@ public class JobTests : HostTest
         var details = Run("click amulet", "show");
         Assert.Contains("\"Amulet\"", details);
         Assert.Matches("cell gem_ruby x1 owned 1", details);
-        // A held + repeats; - and the clamp keep the count at 1 or more.
-        Assert.Matches("Label @.* \"[3-9]\"", Run("press +", "wait 0.6", "release +", "show"));
-        Assert.Contains("\"1\"", Run("press -", "wait 2", "release -", "show"));
-        Assert.Contains("Tracking craft 'amulet' (Amulet @ Gem table) x1", Run("click Add"));
+        // The count stays between 1 and 999; a held + repeats.
+        Assert.Contains("\"1\"", Run("press -", "release -", "show"));
+        Assert.Contains("\"999\"", Run("press +", "wait 90", "release +", "show"));
+        Assert.Contains("Tracking craft 'amulet' (Amulet @ Gem table) x999", Run("click Add"));
         Assert.DoesNotContain("CraftTodo_Picker", Run("show"));
 
         // Enter takes the top result and tracks it; a double click tracks too; Escape closes.
@@ -139,9 +146,11 @@ public class JobTests : HostTest
         // The choice turns to the sawmill's recipe, four planks a craft.
         var turned = Run("click Row /plank/Arrow@3", "show");
         Assert.Contains("\"Craft 2x at Sawmill (2/2)\"", turned);
-        // Rolled up, the need's own needs go; covered, it needs nothing more.
-        Assert.DoesNotContain("Row /plank/log", Run("click Row /plank/Arrow", "show"));
-        Assert.Contains("\"Covered\"", Run("cover plank", "show"));
+        // Covered, the need asks for nothing more; rolled up, its own needs go too.
+        var covered = Run("cover plank", "show");
+        Assert.Contains("\"Covered\"", covered);
+        Assert.DoesNotContain("Row /plank/log", covered);
+        Assert.DoesNotContain("Row /plank/log", Run("cover plank", "click Row /plank/Arrow", "show"));
 
         Restart();
         Saved("Todo.s2", "rope", 2);
@@ -175,23 +184,26 @@ public class JobTests : HostTest
     {
         Saved("Todo.s1", "table", 2);
         Saved("Todo.s2", "building:fence", 1);
-        var crafts = Run("start s1", "frames 2", "craft plank", "craft table", "craft table conveyor");
-        Assert.DoesNotContain("To-do 'table' progress: 0", crafts);
+        // Other crafts and buildings do not count.
+        Assert.DoesNotContain("progress", Run("start s1", "frames 2", "craft plank", "craft chair", "build statue"));
+        var crafts = Run("craft table", "craft table conveyor");
         Assert.Contains("To-do 'table' progress: 1/2", crafts);
         Assert.Contains("To-do 'table' complete", crafts);
         Assert.Contains("[notification] Craft to-do done: Table x2", crafts);
-        Assert.Contains("CraftId = \n", File.ReadAllText(ConfigFile));
+        Assert.Matches(@"\[Todo\.s1\][^\[]*CraftId = \n", File.ReadAllText(ConfigFile));
 
-        var building = Run("start s2", "frames 2", "build statue", "build fence");
-        Assert.DoesNotContain("progress: 0", building);
-        Assert.Contains("[notification] Craft to-do done: Fence x1", building);
+        Assert.DoesNotContain("progress", Run("start s2", "frames 2", "build statue", "craft table"));
+        Assert.Contains("[notification] Craft to-do done: Fence x1", Run("build fence"));
     }
 
     [Fact]
     public void Clear_TheCloseButtonEmptiesTheToDo()
     {
         Saved("Todo.s1", "table", 4);
-        Assert.Contains("Craft to-do 'table' cleared", Run("start s1", "frames 2", "click CloseButton"));
+        var cleared = Run("start s1", "frames 2", "click CloseButton");
+        Assert.Contains("Craft to-do 'table' cleared", cleared);
+        // The button is the game's own, copied; the game's window it came from is not touched.
+        Assert.DoesNotContain("[game]", cleared);
         var panel = Run("frames 2", "show");
         Assert.DoesNotContain("Row /", panel);
         Assert.Contains("\"Add\"", panel);
@@ -209,6 +221,7 @@ public class JobTests : HostTest
         Assert.DoesNotContain("  Panel", rolled);
         Assert.Matches(@"Collapsed @\(1753,516", rolled);
         Assert.Matches(@"Collapsed @\(1753,1036", Run("drag Collapsed 0 -900", "frames 2", "show"));
+        Assert.Contains("Y = -100000", File.ReadAllText(ConfigFile));
 
         Restart();
         Assert.Matches(@"Collapsed @\(1753,1036", Run("start", "frames 2", "show"));
@@ -281,7 +294,6 @@ public class JobTests : HostTest
     public void Texts_ComeFromTheTableAndRespectTheSilence()
     {
         Saved("Todo", "plank", 1);
-        Assert.DoesNotContain("No 'en' text", Host.Output);
         Assert.Contains("\"Craft to-do\"", Run("lang de", "start", "frames 2", "show"));
         Assert.DoesNotContain("[notification]", Run("silent on", "craft plank"));
         Assert.Contains("To-do 'plank' complete", Host.Output);

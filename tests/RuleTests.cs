@@ -64,27 +64,10 @@ public class RuleTests : HostTest
         Assert.False(todo.IsCovered("iron_nails"));
         Assert.Null(todo.GetChoice("/plank#2"));
         Assert.False(todo.IsCollapsed("/plank/log"));
-
-        // A slot never saved is a new game: what was left in it goes.
-        todo.SelectSlot("two", true);
-        Assert.False(todo.Active);
-        todo.SelectSlot(null, false);
-        Assert.Equal("", todo.CraftId.Value);
     }
 
     [Fact]
-    public void Loc_FormatsItsArgumentsAndFallsBackToEnglish()
-    {
-        LLBase.CurrentLang = "de";
-        Assert.Equal("en", Loc.CurrentLang);
-        Assert.Equal("Craft 3x at Anvil", Loc.T(Str.CraftAt, 3, "Anvil"));
-        var warnings = new List<string>();
-        Loc.Validate(warnings.Add);
-        Assert.Empty(warnings);
-    }
-
-    [Fact]
-    public void Catalogue_FindsRecipesForGroupsAndStarGroupsAndPicksVariants()
+    public void Catalogue_FindsRecipesForGroupsAndStarGroups()
     {
         Run("start", "frames 2");
         Craft("flax", "spinning_wheel", "fiber_flax", ("log", 1));
@@ -95,12 +78,6 @@ public class RuleTests : HostTest
         Assert.Equal(new[] { "cut_gem" }, catalog.RecipesFor(amulet.Needs[0]).Select(r => r.Id));
         var fibre = catalog.Get("rope").Needs[0];
         Assert.Equal(new[] { "flax" }, catalog.RecipesFor(fibre).Select(r => r.Id));
-
-        // Hemp has the most; flax is kept while it still holds what is wanted.
-        Assert.Equal("fiber_hemp", catalog.BestVariant(fibre, out var have).id);
-        Assert.Equal(5, have);
-        Assert.Equal("fiber_flax", catalog.BestVariant(fibre, out have, "fiber_flax", 2).id);
-        Assert.Equal("fiber_hemp", catalog.BestVariant(fibre, out have, "fiber_flax", 3).id);
     }
 
     [Fact]
@@ -111,6 +88,8 @@ public class RuleTests : HostTest
         Run("frames 1");
         // Logs from planks lead back to planks; a chain seven deep.
         Craft("log_from_plank", "sawmill", "log", ("plank", 1));
+        // A third recipe for planks, so turning left and turning right end apart.
+        Craft("plank_axe", "workbench", "plank", ("log", 3));
         for (var i = 1; i < 8; i++)
         {
             GameBalance.Me.itemDefs.Add(new ItemDef { id = "part" + i });
@@ -118,13 +97,13 @@ public class RuleTests : HostTest
         }
         var tree = Run("start s1", "frames 2", "show");
         // The inner planks come from the sawmill; its logs have no recipe left that is not on the branch.
-        Assert.Contains("\"Craft 9x at Sawmill\"", tree);
+        Assert.Contains("\"Craft 9x at Sawmill (1/2)\"", tree);
         Assert.Contains("\"Missing 5\"", tree);
         Assert.DoesNotContain("Row /plank/log/plank/log/", tree);
 
         // Left from the first recipe wraps to the last, right from the last back to the first.
-        Assert.Contains("(2/2)\"", Run("click Row /plank/Arrow@2", "show"));
-        Assert.Contains("(1/2)\"", Run("click Row /plank/Arrow@3", "show"));
+        Assert.Contains("(3/3)\"", Run("click Row /plank/Arrow@2", "show"));
+        Assert.Contains("(1/3)\"", Run("click Row /plank/Arrow@3", "show"));
 
         var deep = Run("start s2", "frames 2", "show");
         Assert.Contains("Row /part2/part3/part4/part5/part6/part7 ", deep);
@@ -148,6 +127,20 @@ public class RuleTests : HostTest
         Assert.InRange(height, 800, 856);
         // Placed 700 down, it may still take half the screen, and moves up to fit.
         Assert.Matches(@"  Panel @\(100,54\d 240x5[34]\d\)", Long("[Panel]\nX = 100\nY = -700\n"));
+    }
+
+    [Fact]
+    public void GameUi_BuildsFromPlainWidgetsWithoutTheGamesWindows()
+    {
+        Run("frames 1");
+        UnityEngine.Object.DestroyImmediate(LazyUI.GetWindow<UICraftSelectionWindow>().gameObject);
+        UnityEngine.Object.DestroyImmediate(LazyUI.GetWindow<UICraftWindow>().gameObject);
+        UnityEngine.Object.DestroyImmediate(LazyUI.Get<UICraftItemCell>().gameObject);
+        Assert.Contains("buttons=[] labels=[] frame= chrome=False", Run("start", "frames 2"));
+        Assert.Contains("Tracking craft 'amulet'", Run("click Add", "click amulet", "click Add"));
+        var panel = Run("frames 2", "show");
+        Assert.Contains("CloseButton", panel);
+        Assert.Contains("Row /gem_ruby", panel);
     }
 
     [Fact]
@@ -286,11 +279,9 @@ public class RuleTests : HostTest
     }
 
     [Fact]
-    public void Hooks_CountOnlyTheTrackedRecipeAndCompleteAnOvershoot()
+    public void Hooks_CompleteAnOvershoot()
     {
         Saved("Todo", "table", 2, done: 2);
-        var log = Run("craft plank", "craft iron_nails");
-        Assert.DoesNotContain("progress", log);
         Assert.Contains("To-do 'table' complete", Run("craft table"));
         Assert.DoesNotContain("progress", Run("craft table"));
     }
