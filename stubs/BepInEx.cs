@@ -17,13 +17,12 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
+        // Nothing here reads the version; the parameter stays for the plug-in's attribute.
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -140,8 +139,6 @@ namespace BepInEx.Configuration
 
     public struct KeyboardShortcut
     {
-        public static readonly KeyboardShortcut Empty = new KeyboardShortcut(KeyCode.None);
-
         public KeyCode MainKey { get; }
         readonly KeyCode[] modifiers;
         // A default shortcut has no modifier array.

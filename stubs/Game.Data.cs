@@ -152,7 +152,7 @@ namespace LazyBearTechnology
 
     public class WGODef : BalanceDef
     {
-        public enum InteractionType { None, Workbench, StorageArea }
+        public enum InteractionType { None, StorageArea }
 
         public InteractionType interactionType;
     }

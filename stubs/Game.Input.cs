@@ -1,6 +1,7 @@
 // Stand-in for the game's input framework (LazyBearTechnology in the game's assembly): game keys bound to gamepad
 // buttons, LazyInput reading each frame's pressed and held keys and the walk direction, and the icon library.
-// Stand-in additions: the host presses and holds pad buttons through LazyInput.PressPad/HoldPad/ReleasePad.
+// Stand-in additions: the host presses and holds pad buttons through LazyInput.PressPad/HoldPad/ReleasePad, and clears
+// them for a fresh session with ResetPad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -41,8 +42,6 @@ namespace LazyBearTechnology
             value = count++;
             this.name = name;
         }
-
-        public override string ToString() => name;
 
         public static readonly GamepadButton A = new("A"), B = new("B"), X = new("X"), Y = new("Y"),
             LB = new("LB"), RB = new("RB"), LT = new("LT"), RT = new("RT"), Back = new("Back"), Start = new("Start"),

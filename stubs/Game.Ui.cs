@@ -1,7 +1,8 @@
 // Stand-in for the game's UI (LazyBearTechnology in the game's assembly): the UI root, the widget pool and its
 // pooled widgets (item cells, craft tabs, recipe preview cells, separators), buttons, windows, notifications,
-// tooltips and the +/- hold repeat. Plain objects: the cells remember what they were told to draw (Shown*), which
-// the host prints; no rendering. LazyUI.GetWindow finds the game's craft windows the host's world builds.
+// tooltips and the +/- hold repeat. Plain objects: an item cell remembers the item, count and owned count it was told
+// to draw (Shown*), which the host prints; no rendering. LazyUI.GetWindow finds the game's craft windows the host's
+// world builds.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -99,7 +100,7 @@ namespace LazyBearTechnology
         }
     }
 
-    public enum ItemRelatedWidgetState { None, NORMAL, Highlight, ConfirmHighlight }
+    public enum ItemRelatedWidgetState { None, NORMAL, ConfirmHighlight }
 
     public enum CraftStatus { CRAFTABLE_IMMEDIATELY }
 
@@ -109,43 +110,44 @@ namespace LazyBearTechnology
     {
         public Action<UIItemCell> OnItemCellPress, OnItemCellPress2;
 
-        // Stand-in: what the cell was last told to draw (item or icon id, count, owned count or -1, state).
+        // Stand-in: what the cell was last told to draw (item or icon id, count, owned count or -1). Its state is not
+        // kept: nothing here shows it.
         public string ShownItem;
         public int ShownCount, ShownOwned = -1;
-        public ItemRelatedWidgetState ShownState;
 
         internal static UIItemCell Make(Transform parent) =>
             Ui.Image("UIItemCell", parent, 32f, 32f).gameObject.AddComponent<UIItemCell>();
 
-        void Show(string item, int count, int owned, ItemRelatedWidgetState state)
+        void Show(string item, int count, int owned)
         {
             ShownItem = item;
             ShownCount = count;
             ShownOwned = owned;
-            ShownState = state;
         }
 
         // Back to blank, and its presses no longer go to the last user.
         public void Flush(bool informNotifier)
         {
-            Show(null, 0, -1, ItemRelatedWidgetState.None);
+            Show(null, 0, -1);
             OnItemCellPress = OnItemCellPress2 = null;
         }
 
         public void Draw(Item item, bool showOwned, int ownedCount, bool b, int c, bool d, int e, bool f, bool g, bool h,
             ItemRelatedWidgetState state = ItemRelatedWidgetState.None, bool i = false) =>
-            Show(item.id, item.value, showOwned ? ownedCount : -1, state);
+            Show(item.id, item.value, showOwned ? ownedCount : -1);
 
-        public void DrawCustom(string iconId, int count, bool a = false, bool b = false) => Show(iconId, count, -1, ShownState);
+        public void DrawCustom(string iconId, int count, bool a = false, bool b = false) => Show(iconId, count, -1);
 
-        public void DrawEmpty(bool a = false, bool b = false, bool c = false) => Show(null, 0, -1, ShownState);
+        public void DrawEmpty(bool a = false, bool b = false, bool c = false) => Show(null, 0, -1);
 
         // count -1: the preview's own count, times the multiplier.
         public void DrawCraftOutput(OutputPreview preview, int count, CraftStatus status, ItemType itemType, int multiplier,
             ItemRelatedWidgetState state) =>
-            Show(preview.IconId, (count < 0 ? preview.count : count) * multiplier, -1, state);
+            Show(preview.IconId, (count < 0 ? preview.count : count) * multiplier, -1);
 
-        public void SetWidgetState(ItemRelatedWidgetState state) => ShownState = state;
+        public void SetWidgetState(ItemRelatedWidgetState state)
+        {
+        }
     }
 
     public class LazyWidget<TData> : MonoBehaviour
@@ -359,15 +361,12 @@ namespace LazyBearTechnology
         public static MonoBehaviour ActiveWindow { get; set; }
     }
 
+    // No mouse wheel here, so the step (itemHeight) is not kept.
     public class SmoothMouseWheelScroll : MonoBehaviour
     {
-        public float step;
-
         public static void EnsureForItem(ScrollRect scroll, float itemHeight)
         {
-            var smooth = scroll.GetComponent<SmoothMouseWheelScroll>();
-            if (smooth == null) smooth = scroll.gameObject.AddComponent<SmoothMouseWheelScroll>();
-            smooth.step = itemHeight;
+            if (scroll.GetComponent<SmoothMouseWheelScroll>() == null) scroll.gameObject.AddComponent<SmoothMouseWheelScroll>();
         }
     }
 

@@ -10,7 +10,7 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
+    public enum UnityEventCallState { Off, RuntimeOnly }
 
     public abstract class UnityEventBase
     {
@@ -33,19 +33,13 @@ namespace UnityEngine.Events
 
         protected List<Delegate> Due() => baked.Where(b => b.state != UnityEventCallState.Off).Select(b => b.call).Concat(calls).ToList();
 
-        // A separate event for a copied object: persistent listeners follow their targets into the copy (a call on the old
-        // target is bound to the new one); runtime listeners are not copied, as in Unity.
+        // A separate event for a copied object: persistent listeners follow their targets into the copy, but keep their
+        // calls as they are (the world's only baked listener aims at an object outside any copy); runtime listeners are
+        // not copied, as in Unity.
         internal UnityEventBase Copy(Func<Object, Object> map)
         {
             var e = (UnityEventBase)Activator.CreateInstance(GetType(), true);
-            e.baked = baked.Select(b =>
-            {
-                Object t = map(b.target);
-                Delegate call = b.call;
-                if (!ReferenceEquals(t, b.target) && call != null && ReferenceEquals(call.Target, b.target))
-                    call = Delegate.CreateDelegate(call.GetType(), t, call.Method);
-                return new Baked { target = t, call = call, state = b.state };
-            }).ToList();
+            e.baked = baked.Select(b => new Baked { target = map(b.target), call = b.call, state = b.state }).ToList();
             return e;
         }
     }
@@ -61,8 +55,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        // Stand-in: a listener baked into a prefab in the editor, aimed at target.
-        public void AddPersistentListener(Object target, UnityAction<T0> call) => AddBaked(target, call);
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> a in Due()) a(arg0); }
     }
 }

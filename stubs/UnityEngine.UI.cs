@@ -22,7 +22,7 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced, Tiled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
@@ -34,27 +34,26 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
     }
 
     public struct Navigation
     {
-        public enum Mode { None, Horizontal, Vertical, Automatic, Explicit }
+        public enum Mode { None, Automatic }
         public Mode mode { get; set; }
     }
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { ColorTint }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = new ColorBlock
         {
             normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white,
-            disabledColor = new Color(1f, 1f, 1f, 0.5f), colorMultiplier = 1f, fadeDuration = 0.1f,
+            colorMultiplier = 1f, fadeDuration = 0.1f,
         };
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
         // No event system here to hand the selection to.
@@ -69,7 +68,7 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
     }
@@ -77,7 +76,7 @@ namespace UnityEngine.UI
     public class ScrollRect : MonoBehaviour
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum ScrollbarVisibility { Permanent, AutoHide }
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         public RectTransform content { get; set; }
@@ -181,12 +180,12 @@ namespace UnityEngine.UI
         bool Control(int a) => a == 0 ? childControlWidth : childControlHeight;
 
         // A child's min, preferred and flexible size on an axis as this group sees it: its own when the group sets that
-        // size, else the size it keeps; force-expand makes it at least 1 flexible.
+        // size, else its sizeDelta (no group here leaves the size to its children); force-expand makes it at least 1 flexible.
         (float min, float pref, float flex) Child(RectTransform k, int a)
         {
             float mn, pf, fx = 0f;
             if (Control(a)) { mn = k.lmin[a]; pf = k.lpref[a]; fx = k.lflex[a]; }
-            else mn = pf = Layout.Kept(k, a);
+            else mn = pf = k.sizeDelta[a];
             bool expand = a == 0 ? childForceExpandWidth : childForceExpandHeight;
             return (mn, pf, expand ? Math.Max(fx, 1f) : fx);
         }
@@ -248,36 +247,30 @@ namespace UnityEngine.UI
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Main => 0; }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int Main => 1; }
 
-    // Cells of cellSize in rows from the top left, so many columns as the constraint says (or as fit the width).
+    // Cells of cellSize in rows from the top left, constraintCount columns (every grid here fixes the column count).
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
+        public enum Constraint { FixedColumnCount }
         public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
         public Vector2 spacing { get; set; }
         public Constraint constraint { get; set; }
         public int constraintCount { get; set; } = 2;
 
-        int Columns(RectTransform rt, int n)
-        {
-            int count = Math.Max(1, constraintCount);
-            if (constraint == Constraint.FixedColumnCount) return count;
-            if (constraint == Constraint.FixedRowCount) return Math.Max(1, (n + count - 1) / count);
-            return Math.Max(1, (int)Math.Floor((rt.rect.width - padding.horizontal + spacing.x) / (cellSize.x + spacing.x)));
-        }
+        int Columns => Math.Max(1, constraintCount);
 
         Vector2 Span(int cols, int rows)
             => new Vector2(cols * cellSize.x + Math.Max(0, cols - 1) * spacing.x, rows * cellSize.y + Math.Max(0, rows - 1) * spacing.y);
 
         internal override void Measure(RectTransform rt, List<RectTransform> kids)
         {
-            int cols = Columns(rt, kids.Count);
+            int cols = Columns;
             rt.lmin = rt.lpref = Span(cols, (kids.Count + cols - 1) / cols) + new Vector2(padding.horizontal, padding.vertical);
             rt.lflex = Vector2.zero;
         }
 
         internal override void Arrange(RectTransform rt, List<RectTransform> kids)
         {
-            int n = kids.Count, cols = Columns(rt, n);
+            int n = kids.Count, cols = Columns;
             if (n == 0) return;
             Vector2 span = Span(Math.Min(cols, n), (n + cols - 1) / cols), size = rt.rect.size;
             float x0 = Start(0) + (size.x - Pad(0) - span.x) * Align(0), y0 = Start(1) + (size.y - Pad(1) - span.y) * Align(1);
@@ -365,15 +358,6 @@ namespace UnityEngine.UI
             On<LayoutGroup>(rt)?.Arrange(rt, Kids(rt));
             foreach (RectTransform k in rt.kids.OfType<RectTransform>().ToList())
                 if (k.go.activeSelf) Apply(k);
-        }
-
-        // The size a child keeps on an axis its group does not size: what its own fitter will give it, else its sizeDelta
-        // (its anchors are brought together on that axis).
-        internal static float Kept(RectTransform k, int a)
-        {
-            ContentSizeFitter fit = On<ContentSizeFitter>(k);
-            ContentSizeFitter.FitMode mode = fit != null ? fit.Fit(a) : ContentSizeFitter.FitMode.Unconstrained;
-            return mode == ContentSizeFitter.FitMode.PreferredSize ? k.lpref[a] : mode == ContentSizeFitter.FitMode.MinSize ? k.lmin[a] : k.sizeDelta[a];
         }
 
         // A child placed on one axis pos from the parent's left (or top) edge: anchored there, its size set when the group

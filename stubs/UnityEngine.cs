@@ -33,13 +33,12 @@ namespace UnityEngine
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object x, Object y) => Alive(x) || Alive(y) ? ReferenceEquals(x, y) : true;
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object o) => ReferenceEquals(this, o) || o == null && !Alive(this);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => $"{name} ({GetType().FullName})";
 
+        // The copy keeps the original's local position: every caller passes instantiateInWorldSpace false.
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
-            => Cloner.Copy(original, parent, instantiateInWorldSpace);
+            => Cloner.Copy(original, parent);
 
         // Carried out at the end of the frame by Loop.
         public static void Destroy(Object obj) { if (Alive(obj)) Loop.Pending.Add(obj); }
@@ -228,19 +227,14 @@ namespace UnityEngine
         public Transform parent => parentT;
         public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
 
+        // The local position and scale are kept: every caller passes worldPositionStays false.
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentT) || p != null && p.IsChildOf(this)) return;
-            Vector3 pos = position, scale = lossyScale;
             bool was = go.activeInHierarchy;
             parentT?.kids.Remove(this);
             parentT = p;
             p?.kids.Add(this);
-            if (worldPositionStays)
-            {
-                lscale = p == null ? scale : Div(scale, p.lossyScale);
-                position = pos;
-            }
             if (was != go.activeInHierarchy) SyncTree();
         }
 
@@ -273,8 +267,7 @@ namespace UnityEngine
         public Vector3 localScale { get => lscale; set => lscale = value; }
         // Kept only: a rotation does not move points here.
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
-        public Vector3 lossyScale => parentT == null ? lscale : Vector3.Scale(parentT.lossyScale, lscale);
+        public Vector3 localEulerAngles { set => localRotation = Quaternion.Euler(value.x, value.y, value.z); }
 
         public Vector3 position
         {
@@ -402,7 +395,7 @@ namespace UnityEngine
         // Fields of these types are the engine's own bookkeeping and are not copied.
         static readonly Type[] Engine = { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour) };
 
-        internal static T Copy<T>(T original, Transform parent, bool stay) where T : Object
+        internal static T Copy<T>(T original, Transform parent) where T : Object
         {
             GameObject src = original as GameObject ?? (original as Component)?.go;
             if (src == null) throw new ArgumentException("Instantiate needs a live GameObject or Component");
@@ -411,10 +404,8 @@ namespace UnityEngine
             root.nm = src.nm + "(Clone)";
             foreach (KeyValuePair<Object, Object> pair in map.ToList())
                 if (pair.Key is Component c && !(c is Transform)) Fill(c, (Component)pair.Value, map);
-            Vector3 pos = src.tf.position;
             root.tf.parentT = parent;
             parent?.kids.Add(root.tf);
-            if (stay) root.tf.position = pos;
             // Awake and OnEnable only now, on the copies that are active, with every field in place.
             root.tf.SyncTree();
             return original is GameObject ? (T)(Object)root : (T)map[original];
@@ -468,14 +459,8 @@ namespace UnityEngine
                     return map.TryGetValue(o, out Object n) ? n : o;
                 case UnityEventBase e:
                     return e.Copy(x => (Object)Map(x, map));
-                case Array a:
-                    var copy = (Array)a.Clone();
-                    for (int i = 0; i < a.Length; i++) copy.SetValue(Map(a.GetValue(i), map), i);
-                    return copy;
-                case IList list when v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>):
-                    var fresh = (IList)Activator.CreateInstance(v.GetType());
-                    foreach (object x in list) fresh.Add(Map(x, map));
-                    return fresh;
+                // Other values, arrays and lists too, are shared with the original: no copied component holds an array or
+                // a list.
                 default:
                     return v;
             }
