@@ -294,10 +294,10 @@ town_site|Building site|Baustelle";
     static void Set(object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
 
+    // A UI part that starts hidden (a closed window, the letterbox bars): a rect at Unity's defaults, switched off.
     static GameObject Child(string name, Transform parent)
     {
-        var go = new GameObject(name, typeof(RectTransform)) { layer = 5 };
-        go.transform.SetParent(parent, false);
+        var go = Rect(name, parent, 0.5f, 0.5f, 0.5f, 0.5f, 100f, 100f).gameObject;
         go.SetActive(false);
         return go;
     }
