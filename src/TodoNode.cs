@@ -30,7 +30,8 @@ internal sealed class TodoNode
     public List<TodoNode> Children = new();
 
     /// <summary>
-    /// How many are still missing; a need marked covered misses nothing.
+    /// How many are still missing: what is carried, in the chests or on the ground near the player
+    /// is at hand, and a need marked covered misses nothing.
     /// </summary>
-    public int Deficit => Covered ? 0 : Math.Max(0, Need - Have);
+    public int Deficit => Covered ? 0 : Math.Max(0, Need - Have - OnGround);
 }

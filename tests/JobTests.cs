@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -163,20 +164,28 @@ public class JobTests : HostTest
     public void TakeFromChests_DropsWhatIsMissingOnFreeGround()
     {
         Saved("Todo.s1", "table", 4);
-        var log = Run("start s1", "frames 2", "click Take from chests", "world", "show");
+        Run("start s1", "frames 2");
+        // With the ground around the player full, a note says so and nothing leaves the chests.
+        var stones = new List<Drop>();
+        for (var x = -2.7f; x < 2.8f; x += 0.3f)
+            for (var z = -2.7f; z < 2.8f; z += 0.3f)
+                stones.Add(Drop.Spawn(new Item("stone", 1), new UnityEngine.Vector3(x, 0f, z)));
+        var full = Run("click Take from chests");
+        Assert.Contains("Dropped 0 of 13 items from storage on the ground for 'Table' (no free ground left around the player)", full);
+        Assert.Contains("[notification] No free ground left around you", full);
+        foreach (var stone in stones) UnityEngine.Object.DestroyImmediate(stone.gameObject);
+
+        var log = Run("click Take from chests", "world", "show");
         Assert.Contains("Dropped 13 of 13 items from storage on the ground for 'Table'", log);
         Assert.Contains("Chest by the house at (-1.5, 0, -2): log x9, stone", log);
         // One drop per chest and item, carrying all that chest gives.
         Assert.Contains("drop plank x6 at", log);
         Assert.Contains("drop iron_nails x6 at", log);
         Assert.Contains("\"6 on the ground\"", log);
-        // With the ground around the player full, a note says so; what lies on the ground is not taken again.
-        for (var x = -2.7f; x < 2.8f; x += 0.3f)
-            for (var z = -2.7f; z < 2.8f; z += 0.3f)
-                Drop.Spawn(new Item("stone", 1), new UnityEngine.Vector3(x, 0f, z));
-        var full = Run("click Take from chests");
-        Assert.Contains("Dropped 0 of 4 items from storage on the ground for 'Table' (no free ground left around the player)", full);
-        Assert.Contains("[notification] No free ground left around you", full);
+        // What was dropped is at hand: the crafts stay as they were and nothing is left to take.
+        Assert.Contains("\"Craft 4x at Workbench (1/2)\"", log);
+        Assert.Contains("\"Craft 1x at Anvil\"", log);
+        Assert.DoesNotContain("\"Take from chests\"", log);
     }
 
     [Fact]

@@ -217,8 +217,10 @@ public class RuleTests : HostTest
         Assert.Contains("Dropped 100 of 124 items from storage on the ground for 'Table' (limit per click reached)", first);
         Assert.Contains("drop plank x100 at", first);
         var second = Run("click Take from chests", "world");
+        Assert.Contains("Dropped 24 of 24 items from storage on the ground for 'Table'", second);
         Assert.Contains("drop plank x14 at", second);
         Assert.Contains("drop iron_nails x6 at", second);
+        Assert.DoesNotContain("drop log", second);
     }
 
     [Fact]
