@@ -217,10 +217,11 @@ namespace CraftTodo
                         else if (!expected.IsAssignableFrom(field.FieldType))
                             issues.Add($"{description}: field '{fieldName}' is now {field.FieldType.Name}, the patch expects {expected.Name}");
                     }
-                    else if (!p.Name.StartsWith("__", StringComparison.Ordinal)
+                    else if (!p.Name.StartsWith("__", StringComparison.Ordinal) && method.Name != "Transpiler"
                              && parameters.All(tp => tp.Name != p.Name))
                     {
                         // Everything else must line up with a target parameter (or the return/state slots starting with __).
+                        // A transpiler's instructions, generator and original method are handed in by type, not by name.
                         issues.Add($"{description}: parameter '{p.Name}' no longer exists on the target");
                     }
                 }

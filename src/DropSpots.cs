@@ -30,7 +30,7 @@ namespace CraftTodo
         /// <summary>
         /// Ground layers block sight, so a spot behind a rise counts as hidden.
         /// </summary>
-        private const int SightMask = (1 << 8) | (1 << 10) | (1 << 11);
+        private const int SightMask = (1 << 8) | (1 << 10) | (1 << 11) | (1 << 12);
         private const float Margin = 0.15f;
         /// <summary>
         /// 360 / 15 gives 24 candidates per ring, so 6 rings give 144 in total.

@@ -97,9 +97,11 @@ namespace CraftTodo
                 {
                     continue;
                 }
-                // A directional game key steps whether or not a single button owns it.
+                // A directional game key steps whether or not a single button owns it, unless that
+                // button is a d-pad direction, which steps below.
                 var direct = StepOf(pressed);
-                if (direct != Vector2Int.zero)
+                if (direct != Vector2Int.zero
+                    && !(padOfKey.TryGetValue(pressed.value, out var owner) && StepOf(owner) != Vector2Int.zero))
                 {
                     pendingSteps.Add(direct);
                 }
@@ -107,10 +109,10 @@ namespace CraftTodo
                 // most a step.
                 if (padOfKey.TryGetValue(pressed.value, out var pad))
                 {
-                    // A set, so a button reached through several keys in one frame counts once.
-                    pendingDown.Add(pad);
+                    // A set, so a button reached through several keys in one frame counts once, and
+                    // so does its step.
                     var viaPad = StepOf(pad);
-                    if (viaPad != Vector2Int.zero)
+                    if (pendingDown.Add(pad) && viaPad != Vector2Int.zero)
                     {
                         pendingSteps.Add(viaPad);
                     }

@@ -218,6 +218,8 @@ namespace CraftTodo {
             hold.Reset();
 
             BuildList();
+            // The rebuilt list shows every recipe, so the note shows only when there are none.
+            emptyLabel.gameObject.SetActive(catalog.Recipes.Count == 0);
             Select(null, null);
 
             // start at the top of the list

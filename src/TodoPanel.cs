@@ -796,7 +796,7 @@ namespace CraftTodo {
       var takes = takeRow.activeInHierarchy;
       // The key holds everything the bar shows, so an unchanged selection does not rewrite it
       // every frame.
-      string key = (current?.Key) + "|" + takes + "|" + current?.PressLabel + "|" + current?.AltLabel;
+      string key = (current?.Key) + "|" + takes + "|" + current?.PressLabel + "|" + current?.AdjustLabel + "|" + current?.AltLabel;
       if (key == hintKey) return;
       hintKey = key;
 

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using BepInEx.Configuration;
 using CraftTodo;
 using HarmonyLib;
@@ -249,6 +251,15 @@ public class RuleTests : HostTest
             PadInput.Enabled = true;
             PadInput.Poll();
             Assert.False(PadInput.Down(Pad.A));
+
+            // Up bound only to the d-pad's up, as DpadUp is: one press steps once.
+            var up = LazyInput.GameBindings.gamepadBindings.Single(b => b.gameKey == GameKey.Up);
+            up.gamepadButton = GamepadButton.DUp;
+            resolved.SetValue(null, false);
+            PadInput.Capture(new List<GameKey> { GameKey.DpadUp, GameKey.Up }, new List<GameKey>());
+            up.gamepadButton = GamepadButton.LStickUp;
+            PadInput.Poll();
+            Assert.Equal(Vector2Int.up, PadInput.Steps.Single());
         }
         finally
         {
@@ -266,6 +277,9 @@ public class RuleTests : HostTest
     [HarmonyPatch(typeof(CraftComponent), nameof(CraftComponent.HandleOutput))]
     static class GoneParameter { static void Postfix(CraftElementBase element, object __instance) { } }
 
+    [HarmonyPatch(typeof(CraftComponent), nameof(CraftComponent.HandleOutput))]
+    static class Transpiled { static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator, MethodBase original) => instructions; }
+
     [Fact]
     public void Compat_ReportsWhatNoLongerFitsAndWarnsOfAMissingFieldOnce()
     {
@@ -274,6 +288,7 @@ public class RuleTests : HostTest
         Assert.Equal("LazyInput.Update: field 'heldKeys' (injected as ___heldKeys) not found", Compat.InspectHook(typeof(GoneField)).Single());
         Assert.Equal("CraftComponent.HandleOutput: parameter 'element' no longer exists on the target", Compat.InspectHook(typeof(GoneParameter)).Single());
         Assert.Empty(Compat.InspectHook(typeof(HandleOutputPatch)));
+        Assert.Empty(Compat.InspectHook(typeof(Transpiled)));
 
         Compat.MissingField(typeof(CraftDef), "gone");
         Compat.MissingField(typeof(CraftDef), "gone");
