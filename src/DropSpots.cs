@@ -22,15 +22,15 @@ namespace CraftTodo
         /// Water is in the mask so GroundAt can refuse a spot when water is hit first. Layer 10
         /// hits are skipped there and don't end the search.
         /// </summary>
-        private const int GroundMask = (1 << 8) | (1 << 10) | (1 << 11) | (1 << 12);
+        private const int GroundMask = (1 << WaterLayer) | (1 << 10) | (1 << GroundLayer) | (1 << CropGroundLayer);
         /// <summary>
         /// Water also counts as an obstacle for the footprint.
         /// </summary>
-        private const int ObstacleMask = (1 << 8) | (1 << 16) | (1 << 24);
+        private const int ObstacleMask = (1 << WaterLayer) | (1 << 16) | (1 << 24);
         /// <summary>
         /// Ground layers block sight, so a spot behind a rise counts as hidden.
         /// </summary>
-        private const int SightMask = (1 << 8) | (1 << 10) | (1 << 11) | (1 << 12);
+        private const int SightMask = (1 << WaterLayer) | (1 << 10) | (1 << GroundLayer) | (1 << CropGroundLayer);
         private const float Margin = 0.15f;
         /// <summary>
         /// 360 / 15 gives 24 candidates per ring, so 6 rings give 144 in total.

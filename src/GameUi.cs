@@ -198,8 +198,8 @@ namespace CraftTodo
                 if (ingredients != null && ingredients.verticalScrollbar != null)
                 {
                     GameObject bar = ingredients.verticalScrollbar.gameObject;
-                    // The scrollbar is never narrower than 4.
-                    scrollbarWidth = Mathf.Max(4f, (bar.transform as RectTransform).rect.width);
+                    // The scrollbar is never narrower than the plain one.
+                    scrollbarWidth = Mathf.Max(PlainScrollbarWidth, (bar.transform as RectTransform).rect.width);
                     scrollbarTemplate = CleanClone(bar, "Scrollbar");
                 }
 

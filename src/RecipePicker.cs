@@ -110,7 +110,7 @@ namespace CraftTodo {
         }
 
         public void Build() {
-            host = ui.MakeHost("CraftTodo_Picker", 390);
+            host = ui.MakeHost("CraftTodo_Picker", GameUi.PickerSorting);
 
             // dim the game behind us so the grid reads as a dialog
             RectTransform blocker = ui.NewRect("Blocker", host);

@@ -105,7 +105,7 @@ namespace CraftTodo {
       // so 320.
       width = Mathf.Round(Mathf.Clamp(ui.ItemCellSize.x * 7.5f, 200f, 320f));
 
-      host = ui.MakeHost("CraftTodo_Panel", 55);
+      host = ui.MakeHost("CraftTodo_Panel", GameUi.PanelSorting);
 
       panel = ui.NewRect("Panel", host);
       // A top-left pivot and anchor make anchoredPosition the panel's top left, the same frame
