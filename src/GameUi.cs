@@ -107,9 +107,9 @@ namespace CraftTodo
 
         public static GameUi Create()
         {
-            GameUi panel = new GameUi();
-            panel.Init();
-            return panel;
+            GameUi ui = new GameUi();
+            ui.Init();
+            return ui;
         }
 
         private void Init()
@@ -634,26 +634,26 @@ namespace CraftTodo
             Image plate = window.gameObject.GetComponent<Image>() ?? window.gameObject.AddComponent<Image>();
             plate.color = new Color(0.16f, 0.13f, 0.11f, 0.94f);
 
-            RectTransform header2 = NewRect("Header", window);
-            header2.anchorMin = new Vector2(0f, 1f);
-            header2.anchorMax = new Vector2(1f, 1f);
-            header2.pivot = new Vector2(0.5f, 1f);
-            header2.sizeDelta = new Vector2(0f, 20f);
-            header2.anchoredPosition = Vector2.zero;
-            header2.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
-            Image headerPlate = header2.gameObject.AddComponent<Image>();
+            RectTransform plainHeader = NewRect("Header", window);
+            plainHeader.anchorMin = new Vector2(0f, 1f);
+            plainHeader.anchorMax = new Vector2(1f, 1f);
+            plainHeader.pivot = new Vector2(0.5f, 1f);
+            plainHeader.sizeDelta = new Vector2(0f, 20f);
+            plainHeader.anchoredPosition = Vector2.zero;
+            plainHeader.gameObject.AddComponent<LayoutElement>().ignoreLayout = true;
+            Image headerPlate = plainHeader.gameObject.AddComponent<Image>();
             headerPlate.color = new Color(0f, 0f, 0f, 0.25f);
 
-            TextMeshProUGUI label = MakeLabel(header2, title, TextKind.Title, TextAlignmentOptions.Center);
+            TextMeshProUGUI label = MakeLabel(plainHeader, title, TextKind.Title, TextAlignmentOptions.Center);
             // The 24 right margin leaves room for the close button.
             Stretch(label.rectTransform, 4f, 0f, 24f, 0f);
             if (onClose != null)
             {
-                closeButton = MakeButton(header2, ButtonKind.Close, null, onClose);
+                closeButton = MakeButton(plainHeader, ButtonKind.Close, null, onClose);
                 PinTopRight((RectTransform)closeButton.transform);
             }
 
-            dragArea = header2;
+            dragArea = plainHeader;
             // The 26 top padding is the 20 high header plus 6.
             return new RectOffset(8, 8, 26, 8);
         }
@@ -941,10 +941,10 @@ namespace CraftTodo
 
         public ScrollRect MakeScroll(Transform parent, out RectTransform content, bool indicators = false)
         {
-            RectTransform go = NewRect("Scroll", parent);
-            ScrollRect scroll = go.gameObject.AddComponent<ScrollRect>();
+            RectTransform rt = NewRect("Scroll", parent);
+            ScrollRect scroll = rt.gameObject.AddComponent<ScrollRect>();
 
-            RectTransform viewport = NewRect("Viewport", go);
+            RectTransform viewport = NewRect("Viewport", rt);
             Stretch(viewport);
             viewport.pivot = new Vector2(0f, 1f);
             // RectMask2D clips the content. The transparent image lets drags and the wheel
@@ -975,14 +975,14 @@ namespace CraftTodo
             Scrollbar bar = null;
             if (scrollbarTemplate != null)
             {
-                GameObject clone = UnityEngine.Object.Instantiate(scrollbarTemplate, go, false);
+                GameObject clone = UnityEngine.Object.Instantiate(scrollbarTemplate, rt, false);
                 clone.name = "Scrollbar";
                 PinRightEdge((RectTransform)clone.transform, scrollbarWidth);
                 bar = clone.GetComponent<Scrollbar>();
             }
             else if (indicators)
             {
-                bar = MakePlainScrollbar(go, PlainScrollbarWidth);
+                bar = MakePlainScrollbar(rt, PlainScrollbarWidth);
             }
             if (bar != null)
             {
@@ -1110,10 +1110,10 @@ namespace CraftTodo
             ContentSizeFitter fit = source.GetComponent<ContentSizeFitter>();
             if (fit != null)
             {
-                ContentSizeFitter group = target.GetComponent<ContentSizeFitter>() ?? target.AddComponent<ContentSizeFitter>();
+                ContentSizeFitter fitter = target.GetComponent<ContentSizeFitter>() ?? target.AddComponent<ContentSizeFitter>();
                 // Width is left to the target's anchors; only the vertical fit is copied.
-                group.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
-                group.verticalFit = fit.verticalFit;
+                fitter.horizontalFit = ContentSizeFitter.FitMode.Unconstrained;
+                fitter.verticalFit = fit.verticalFit;
             }
         }
 

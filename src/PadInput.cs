@@ -282,18 +282,18 @@ namespace CraftTodo
             resolved = true; // Fixed only once the bindings are filled, never from an empty list.
             // Keyed by game key value; each set holds the distinct button values bound to that
             // key.
-            var byButtonKey = new Dictionary<int, HashSet<int>>();
+            var buttonsOfKey = new Dictionary<int, HashSet<int>>();
             foreach (var b in bindings)
             {
                 if (b is null || b.gameKey is null || b.gamepadButton is null)
                 {
                     continue;
                 }
-                if (!byButtonKey.TryGetValue(b.gameKey.value, out var keys))
+                if (!buttonsOfKey.TryGetValue(b.gameKey.value, out var buttons))
                 {
-                    byButtonKey[b.gameKey.value] = keys = new HashSet<int>();
+                    buttonsOfKey[b.gameKey.value] = buttons = new HashSet<int>();
                 }
-                keys.Add(b.gamepadButton.value);
+                buttons.Add(b.gamepadButton.value);
             }
             padOfKey = new Dictionary<int, Pad>();
             var unmapped = new List<Pad>();
@@ -301,7 +301,7 @@ namespace CraftTodo
             {
                 int button = ButtonOf(pad).value;
                 int keys = 0;
-                foreach (var kv in byButtonKey)
+                foreach (var kv in buttonsOfKey)
                 {
                     // Example: if Select is bound only to A and Submit only to A, both map to A.
                     // If Back is bound to both B and Start, it maps to nothing.

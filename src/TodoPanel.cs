@@ -127,12 +127,12 @@ namespace CraftTodo {
       var decorWidth = headerDecorRight != null ? ((RectTransform)headerDecorRight.transform).rect.width : 4f;
       collapseButton = ui.MakeArrowButton(bar, 0f, Collapse, ArrowSize);
       PinToEnd(collapseButton, right: true, decorWidth + 2f);
-      var bottomCorners = new Vector3[4];
+      var corners = new Vector3[4];
       // Unity's corner order is bottom left, top left, top right, bottom right, so [1] and [2] are
       // the bar's top corners.
-      bar.GetWorldCorners(bottomCorners);
-      headerTopLeft = panel.InverseTransformPoint(bottomCorners[1]);
-      headerWidth = panel.InverseTransformPoint(bottomCorners[2]).x - headerTopLeft.x;
+      bar.GetWorldCorners(corners);
+      headerTopLeft = panel.InverseTransformPoint(corners[1]);
+      headerWidth = panel.InverseTransformPoint(corners[2]).x - headerTopLeft.x;
 
       // Empty: just the button, which opens the catalogue.
       var empty = ui.NewRect("Empty", panel);
