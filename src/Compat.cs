@@ -122,7 +122,7 @@ namespace CraftTodo
                 {
                     patchClasses++;
                     HookEffects.TryGetValue(patch, out string effect);
-                    effect = effect ?? "part of the mod stops working";
+                    effect ??= "part of the mod stops working";
 
                     List<string> issues = InspectHook(patch);
                     // A class with any issue isn't patched at all, so a half-fitting hook never

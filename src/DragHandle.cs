@@ -33,8 +33,7 @@ namespace CraftTodo
             {
                 return;
             }
-            Vector2 mouse;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)Target.parent, e.position, e.pressEventCamera, out mouse);
+            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)Target.parent, e.position, e.pressEventCamera, out Vector2 mouse);
             // The new position is the start plus the total travel since the drag began, not a sum
             // of per-frame deltas, so the rounding in Clamp never drifts.
             Target.anchoredPosition = Clamp(Target, startPos + (mouse - startMouse));

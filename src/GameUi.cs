@@ -218,8 +218,7 @@ namespace CraftTodo
 
                 // The width stays 0 when there is no viewport; the tab width or the fallback below
                 // fills it.
-                float width = ingredients != null && ingredients.viewport != null ? ingredients.viewport.rect.width : 0f;
-                ListWidth = width;
+                ListWidth = ingredients != null && ingredients.viewport != null ? ingredients.viewport.rect.width : 0f;
             }, "scroll");
 
             Try(() =>
@@ -227,7 +226,7 @@ namespace CraftTodo
                 HasItemCellPool = PoolPrefab(typeof(UIItemCell)) != null;
 
                 UIItemCell sample = PoolPrefab(typeof(UIItemCell)) as UIItemCell;
-                if (sample != null) ItemCellSize = SizeOf((sample.transform as RectTransform), ItemCellSize);
+                if (sample != null) ItemCellSize = SizeOf(sample.transform as RectTransform, ItemCellSize);
 
                 previewDataField = AccessTools.Field(typeof(LazyWidget<UICraftPreviewItemCellData>), "data");
                 emptyPreviewData = new UICraftPreviewItemCellData(null, null, null, null, "", false, null);

@@ -349,8 +349,7 @@ namespace CraftTodo {
             view.Separator = ui.GetSeparator(listContent);
             view.Header = SectionHeader(view.Section.Name);
 
-            Transform tabs;
-            view.Tab = ui.GetTabWidget(listContent, out tabs);
+            view.Tab = ui.GetTabWidget(listContent, out Transform tabs);
             view.TabCell = ui.GetTabPreviewCell(tabs, view.Section.IconWgoId);
 
             foreach (Recipe recipe in view.Section.Recipes) {
@@ -542,7 +541,7 @@ namespace CraftTodo {
 
         private void Select(Recipe r, UIItemCell cell) {
             // The old highlight is cleared only when a different cell is selected.
-            if (selectedCell != null && ReferenceEquals(selectedCell, cell) == false) {
+            if (selectedCell != null && !ReferenceEquals(selectedCell, cell)) {
                 selectedCell.SetWidgetState(ItemRelatedWidgetState.None);
             }
             selected = r;
@@ -593,7 +592,7 @@ namespace CraftTodo {
                 UnityEngine.Object.Destroy(go);
                 needRows.RemoveAt(i - 1);
             }
-            for (; needRows.Count < selected.Needs.Count; ) {
+            while (needRows.Count < selected.Needs.Count) {
                 RectTransform row = ui.NewRect("Need", needsRoot);
                 GameUi.HLayout(row, 4, TextAnchor.MiddleLeft);
                 RectTransform slot = ui.MakeSlot(row, ui.ItemCellSize, "Cell");

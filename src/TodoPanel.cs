@@ -796,7 +796,7 @@ namespace CraftTodo {
       var takes = takeRow.activeInHierarchy;
       // The key holds everything the bar shows, so an unchanged selection does not rewrite it
       // every frame.
-      string key = (current?.Key) + "|" + takes + "|" + current?.PressLabel + "|" + current?.AdjustLabel + "|" + current?.AltLabel;
+      string key = current?.Key + "|" + takes + "|" + current?.PressLabel + "|" + current?.AdjustLabel + "|" + current?.AltLabel;
       if (key == hintKey) return;
       hintKey = key;
 
@@ -827,14 +827,14 @@ namespace CraftTodo {
             Key = "row:" + path,
             Rect = (RectTransform)row.Root.transform,
             Scroll = treeScroll,
-            Press = row.CanExpand ? (Action) (() => todo.ToggleCollapsed(path)) : null,
-            PressLabel = row.CanExpand ? (row.Expanded ? Str.PadCollapse : Str.PadExpand) : (Str?) null,
+            Press = row.CanExpand ? (() => todo.ToggleCollapsed(path)) : null,
+            PressLabel = row.CanExpand ? (row.Expanded ? Str.PadCollapse : Str.PadExpand) : null,
             // A need with several recipes turns through them with left and right.
-            Adjust = row.HasChoice ? (Action<int>) (d => CycleChoice(path, d)) : null,
-            AdjustLabel = row.HasChoice ? Str.PadRecipe : (Str?) null,
+            Adjust = row.HasChoice ? (d => CycleChoice(path, d)) : null,
+            AdjustLabel = row.HasChoice ? Str.PadRecipe : null,
             // RB marks the need as covered, or not.
-            Alt = row.CoverId != null ? (Action) (() => todo.ToggleCovered(coverId)) : null,
-            AltLabel = row.CoverId != null ? (row.Covered ? Str.Uncover : Str.Cover) : (Str?) null,
+            Alt = row.CoverId != null ? (() => todo.ToggleCovered(coverId)) : null,
+            AltLabel = row.CoverId != null ? (row.Covered ? Str.Uncover : Str.Cover) : null,
           });
         }
         PadButton("take", takeButton, Str.PadTake);
