@@ -1246,7 +1246,6 @@ namespace CraftTodo
             // blanked and its image set by hand below.
             if (TabBackSprite != null)
             {
-                // With the tab back sprite the widget draws itself.
                 cell.Draw(new UICraftPreviewItemCellData(null, null, null, null, wgoId, false, TabBackSprite));
                 return cell;
             }
@@ -1364,7 +1363,6 @@ namespace CraftTodo
         private static Vector2 SizeOf(RectTransform rt, Vector2 fallback)
         {
             if (rt == null) return fallback;
-            // The rect is zero before layout; sizeDelta is the next reading.
             Vector2 size = rt.rect.size;
             // The rect reads zero before layout, so sizeDelta is tried next. A rect of 0 by 0 with
             // sizeDelta 32 by 32 gives 32 by 32; if both are under 1 the fallback is returned.

@@ -38,7 +38,7 @@ namespace CraftTodo
         /// <summary>Buttons that make up the chord checked by <see cref="ChordDown" />.</summary>
         private static readonly Pad[] chord = { Pad.LB, Pad.RB };
 
-        /// <summary>Config switch from .cfg. Read every frame so toggling it applies instantly.</summary>
+        /// <summary>The config switch, set at load; a failed read turns it off, and every frame checks it.</summary>
         public static bool Enabled = true;
 
         /// <summary>Game key value -> the single button that IS that key (resolved from bindings).</summary>
